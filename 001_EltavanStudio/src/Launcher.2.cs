@@ -209,17 +209,15 @@ namespace Eltavan.Studio {
     /// </summary>
     [System.Runtime.InteropServices.DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(IntPtr handle, int attribute, ref int value, int size);
-    private static readonly string[] pictures = { "imagens/Jogo/1.png", "imagens/Jogo/3.png", "imagens/o_Vigia/1.png",
-                                                  "imagens/o_Vigia/3.png", "imagens/Vilarem/1.png", "imagens/Vilarem/3.png" };
     private Launcher() : this(new Store()) {}
     internal Launcher(Store source) {
       store = source;
       // Controls are built before the handlers below are attached to them.
       BuildView();
-      enter.Click += async (sender, arguments) => await SignInAsync();
-      game.Click += async (sender, arguments) => await InstallAsync();
-      refresh.Click += async (sender, arguments) => await ReloadAsync();
-      leave.Click += async (sender, arguments) => await SignOutAsync();
+      enter.Click += OnSignInClick;
+      game.Click += async (sender, arguments) => await Run(Play);
+      refresh.Click += async (sender, arguments) => await Run(ResetCatalog);
+      leave.Click += async (sender, arguments) => await Run(SignOutCore);
       website.Click += (sender, arguments) => OpenAccount();
       explore.Click += (sender, arguments) => Navigate(1);
       presence.Click += (sender, arguments) => presenceMenu.Show(presence, 0, presence.Height);
@@ -228,9 +226,9 @@ namespace Eltavan.Studio {
         // Each menu item captures its own lower-case value. Only "offline" turns Offline on.
         presenceMenu.Items.Add(option, null, (sender, arguments) => { Offline = value == "offline"; ApplyActivity(); Notice("Sua preferência será usada quando a presença pública for ligada."); });
       }
-      poll.Tick += async (sender, arguments) => await RefreshAsync();
-      pulse.Tick += async (sender, arguments) => await SendPulseAsync();
-      Shown += async (sender, arguments) => await StartAsync();
+      poll.Tick += OnPollTick;
+      pulse.Tick += OnPulseTick;
+      Shown += (sender, arguments) => Bootstrap();
       // A form without its own icon would leave the tray entry blank, so the system application
       // icon is used.
       tray.Text = "Eltavan Studio"; tray.Icon = Icon ?? SystemIcons.Application;
@@ -250,6 +248,16 @@ namespace Eltavan.Studio {
       // Timers stop before the tray icon is disposed, so no tick runs against a closed window.
       FormClosed += (sender, e) => { pulse.Stop(); poll.Stop(); tray.Dispose(); StopWatchingGame(); };
       UpdateControls();
+    }
+
+    /// <summary>
+    /// The presence chosen in the presence menu; the profile shows it after the next library read.
+    /// </summary>
+    private bool Offline;
+
+    private async void ApplyActivity() {
+      string state = Offline ? "offline" : "online";
+      await Run(() => Task.Run(() => store.SetPresence(state)));
     }
 
     private void OpenAccount() {
@@ -302,10 +310,9 @@ namespace Eltavan.Studio {
         await VerifyPlayAccess();
         // O login foi cancelado ou a sessão venceu; mantemos o launcher aberto.
         if (!playPending || store.Token.Length == 0) return;
-        // A modded setup, or a default folder without the game, falls back to the last known
-        // install folder. If that folder holds no game either, the default path is passed on.
-        var gameFolder = !Modded && IsGameDirectory(InstallDirectory) ? InstallDirectory : installedDirectory;
-        await PlayGameAsync(IsGameDirectory(gameFolder) ? gameFolder : InstallDirectory);
+        // The request is taken here; a 401 during the play sets it again (Failed).
+        playPending = false;
+        await Run(PlayOrInstall);
       } finally { handlingPlay = false; }
     }
 
@@ -321,27 +328,13 @@ namespace Eltavan.Studio {
       // The earlier failure is cleared first, so a successful check leaves no stale block message.
       verificationFailure = ""; Notice("Confirmando sua licença…");
       try {
-        var answer = await store.LibraryAsync();
-        account = answer.Account; catalog = answer.Catalog; catalogChecked = DateTime.UtcNow;
-        catalogProblem = answer.CatalogFailure; release = answer.Release;
-        // The state is derived from the same answer that filled account, catalog and release, so
-        // they always agree.
-        lastState = LibraryStates.Decide(answer.Account, answer.Release, answer.UpdatedAt);
-        localGame = LocalGame(release);
-      } catch (Exception exception) { StoreError error = exception as StoreError ?? new StoreError("Falha inesperada.");
+        // RefreshLibrary fills account, state, release and catalog from one library read.
+        await RefreshLibrary();
+      } catch (Exception exception) { StoreError error = exception as StoreError ?? new StoreError(500, "Falha inesperada.");
         // A 401 drops the stored account. Status 0 gets a connection hint, and every other status
         // shows the server's own message.
         if (error.Status == 401) ClearAccount();
         verificationFailure = error.Status == 0 ? "Não foi possível verificar a licença de HOSPZU. Confira a conexão e tente novamente." : error.Message; Notice(verificationFailure); }
-    }
-    private async Task Run(Func<Task> task) {
-      // Uma ação por vez facilita o entendimento e evita estado inconsistente.
-      if (busy) return;
-      busy = true; UpdateControls();
-      try { await task(); }
-      catch (Exception exception) { StoreError error = exception as StoreError ?? new StoreError("Falha inesperada.");
-        Failed(error); }
-      finally { busy = false; UpdateControls(); }
     }
 
     private void Failed(StoreError e) {
@@ -376,8 +369,8 @@ namespace Eltavan.Studio {
     private async Task BackgroundRefresh() {
       // Skips while an action, another refresh, a launch or an active game is in progress, so a
       // refresh never overwrites their state.
-      if (busy || refreshing || launchStarting || HasActiveGame()) return;
-      await RefreshAsync();
+      if (busy || refreshing || handlingPlay || launchedGame != null || finishingGame) return;
+      await Startup();
     }
   }
 }

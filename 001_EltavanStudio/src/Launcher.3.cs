@@ -11,7 +11,7 @@ internal sealed partial class Launcher : Form {
   /// <summary>
   /// The route is copied per iteration for the same reason: the click handlers outlive the loop.
   /// </summary>
-  private void BuildShowcase(){homeShowcase=new ShowcasePage(false,ShowcaseAction);shopShowcase=new ShowcasePage(true,ShowcaseAction);Add(pages,homeShowcase,shopShowcase);string[] icons=new[]{"\uE80F","\uE8F1","\uE719","\uE789","\uE896","\uE734","\uE8A1","\uE713"};for(int i=0;i<navCaptions.Length;i++){int route=navRoutes[i];NavButton item=new NavButton(navCaptions[i],icons[i]);navigation[i]=item;item.Click+=delegate{OpenRoute(route);};rail.Controls.Add(item);}railDivider.BackColor=StudioDesign.Edge;railTransfer.ForeColor=StudioDesign.Accent;railTransfer.Cursor=Cursors.Hand;railTransfer.Click+=delegate{OpenHubItem("downloads");};Add(rail,railDivider,railTransfer);Add(shell,storeStrip);storeStrip.BackColor=StudioDesign.Bg;storeStrip.Controls.Add(storeBrand);string[] labels={"Início","Loja","Biblioteca","Meus pedidos"};int[] routes={5,1,0,2};for(int i=0;i<labels.Length;i++){int route=routes[i];Button item=StudioDesign.Action(labels[i],false);item.Font=StudioDesign.Face(10,route==1,"Segoe UI");item.BackColor=StudioDesign.Bg;item.ForeColor=route==1?StudioDesign.Accent:StudioDesign.Ink;item.FlatAppearance.BorderSize=0;
+  private void BuildShowcase(){homeShowcase=new ShowcasePage(false,Hub);shopShowcase=new ShowcasePage(true,Hub);Add(pages,homeShowcase,shopShowcase);string[] icons=new[]{"\uE80F","\uE8F1","\uE719","\uE789","\uE896","\uE734","\uE8A1","\uE713"};for(int i=0;i<navCaptions.Length;i++){int route=navRoutes[i];NavButton item=new NavButton(navCaptions[i],icons[i]);navigation[i]=item;item.Click+=delegate{OpenRoute(route);};rail.Controls.Add(item);}railDivider.BackColor=StudioDesign.Edge;railTransfer.ForeColor=StudioDesign.Accent;railTransfer.Cursor=Cursors.Hand;railTransfer.Click+=delegate{OpenHubItem("downloads");};Add(rail,railDivider,railTransfer);Add(shell,storeStrip);storeStrip.BackColor=StudioDesign.Bg;storeStrip.Controls.Add(storeBrand);string[] labels={"Início","Loja","Biblioteca","Meus pedidos"};int[] routes={5,1,0,2};for(int i=0;i<labels.Length;i++){int route=routes[i];Button item=StudioDesign.Action(labels[i],false);item.Font=StudioDesign.Face(10,route==1,"Segoe UI");item.BackColor=StudioDesign.Bg;item.ForeColor=route==1?StudioDesign.Accent:StudioDesign.Ink;item.FlatAppearance.BorderSize=0;
     item.Click+=delegate{OpenRoute(route);};storeStrip.Controls.Add(item);storeNavigation[i]=item;}Add(loginRoot,backFromLogin);backFromLogin.BringToFront();
     // Going back drops any pending sign-in or play request and clears the password, so an
     // abandoned sign-in can't resume later.
@@ -141,6 +141,7 @@ internal sealed partial class Launcher : Form {
      history.VisibleChanged += delegate{if(history.Visible&&history.Items.Count>0&&history.SelectedItems.Count==0)history.Items[0].Selected=true;};
      refundAction.AccessibleName="Solicitar reembolso";
      refundAction.Visible=false;refundState.Visible=refundNote.Visible=false;
+     refundAction.Click += CheckoutButton_Click;
      Add(ordersPage, history, refundState, refundNote, refundAction, historyIds, noOrders, storeLink);
      storeLink.Click += delegate { Navigate(1); };
      BuildProductPage();

@@ -92,14 +92,6 @@ namespace Eltavan.Studio
             }
             else At(refundNote, 12, refundRow.Y, textWidth, refundRow.Height);
         }
-        async Task RequestRefund()
-        {
-            var order = SelectedOrder();
-            var dialog = order == null ? null : new RefundRequestDialog(store, order);
-            // Reload only when the dialog confirms a request. A cancelled dialog leaves the state
-            // alone.
-            if (dialog != null && dialog.ShowDialog(this) == DialogResult.OK) await Refresh(true);
-        }
         void RenderPlaytime()
         {
             long seconds = account == null ? 0 : account.Seconds;
@@ -163,13 +155,9 @@ namespace Eltavan.Studio
                 productPage.Controls.Add(thumb);
                 thumb.Click += delegate { SelectScreenshot(selected); };
             }
-            storeBuy.Click += async delegate { await ProductAction(); };
-            openFolder.Click += async delegate
-            {
-                if (installedDirectory != null) try { await SafeProcesses.AsyncOpenDirectoryAsync(installedDirectory); }
-                    catch (Exception ex) { Notice("Não foi possível abrir a pasta: " + ex.Message); }
-            };
-            uninstallGame.Click += async delegate { await UninstallHospzu(); };
+            storeBuy.Click += PlayOrInstallButton_Click;
+            openFolder.Click += OpenInstallFolder_Click;
+            uninstallGame.Click += RemoveButton_Click;
         }
         void LoadGallery()
         {
@@ -238,28 +226,6 @@ namespace Eltavan.Studio
             if (filmPlayer != null) { filmPlayer.Dispose(); filmPlayer = null; }
             playFilm.Text = "▶  Assistir ao vídeo";
             playFilm.Visible = galleryIndex == 0;
-        }
-        async Task PlayFilm()
-        {
-            SelectScreenshot(0);
-            if (filmPlayer != null) { StopFilm(); return; }
-            try
-            {
-                string executable = Path.Combine(Installation.VideoRoot, Installation.VideoExecutable);
-                var started = await SafeProcesses.AsyncPlayerProcessAsync(executable, Installation.VideoFile, Installation.VideoRoot);
-                // A null result goes through the same Win32Exception path as a failed start, so
-                // one notice covers both.
-                if (started == null) throw new Win32Exception();
-                // The player panel covers the screenshot's bounds. LayoutProductPage keeps those
-                // bounds in sync when the page is resized.
-                filmPlayer = new Panel { Bounds = screenshot.Bounds, BackColor = Color.Black, TabStop = true };
-                filmPlayer.Controls.Add(started.Window);
-                productPage.Controls.Add(filmPlayer);
-                filmPlayer.BringToFront();
-                // The button is raised above the player panel so playback can still be stopped.
-                playFilm.Text = "Encerrar a reprodução"; playFilm.Visible = true; playFilm.BringToFront();
-            }
-            catch (Win32Exception) { Notice("Não foi possível iniciar a reprodução do vídeo desta máquina."); }
         }
         int WrappedHeight(Label label, int width)
         {
@@ -449,18 +415,6 @@ namespace Eltavan.Studio
             openFolder.Enabled = manageInstall.Enabled = !busy;
             // Uninstall is blocked while the game is running or finishing.
             uninstallGame.Enabled = !busy && launchedGame == null && !finishingGame;
-        }
-        async Task ProductAction()
-        {
-            // The checks follow the same order as the captions chosen in RenderProductPage, so a
-            // click does what the button says.
-            if (store.Token.Length == 0) { OpenAccount(); return; }
-            if (verificationFailure.Length > 0) { await Refresh(true); return; }
-            if (lastState == LibraryState.Available && release != null) { await Play(); return; }
-            if (account != null && CanPurchase(lastState)) { await Buy("hospzu", catalog == null ? 0 : catalog.Cents); return; }
-            if (lastState == LibraryState.Pending) { OpenPurchases(); return; }
-            if (SupportOnly()) { Open(Http.Origin + "/suporte/"); return; }
-            await Refresh(true);
         }
         void AccountClicked(object sender, EventArgs e) { OpenAccount(); }
         void LibraryClicked(object sender, EventArgs e) { Navigate(1); }

@@ -11,36 +11,6 @@ namespace Eltavan.Studio
 {
     sealed partial class Launcher : Form
     {
-        async void HandlePlayRequest()
-        {
-            // The request stays pending when blocked here, so ContinuePlayRequest can retry it
-            // after the current operation.
-            if (!readyForRequests || !playPending || handlingPlay ||
-                busy || store.Token.Length == 0)
-                return;
-            if (launchedGame != null || finishingGame)
-            {
-                playPending = false;
-                return;
-            }
-            handlingPlay = true;
-            playPending = false;
-            try
-            {
-                await Run(async () =>
-                {
-                    ApplyRelease(store.Release());
-                    // Checked again in case a game started while the release was applied.
-                    if (launchedGame != null || finishingGame) return;
-                    if (release == null ||
-                        !release.CanPlay(localGame == LocalGameState.Current))
-                        throw new InvalidOperationException(
-                            "O HOSPZU ainda não está liberado nesta conta.");
-                    EnsureInstalled();
-                });
-            }
-            finally { handlingPlay = false; }
-        }
         async Task VerifyAccountAccess()
         {
             verifyingAccess.Visible = true;
@@ -109,7 +79,7 @@ namespace Eltavan.Studio
             playPending = false;
             // Local sign-out happens even if the server call fails. That failure still propagates
             // and skips the catalog read.
-            try { await Task.Run(() => store.Logout(store.Token)); }
+            try { await Task.Run(() => store.Logout()); }
             finally
             {
                 ClearAccount();
@@ -132,7 +102,7 @@ namespace Eltavan.Studio
                     ? await Task.Run(() =>
                     {
                         StoreOrder pending = account.Orders.Find(order =>
-                            order.State == LibraryState.Pending);
+                            order.Status == "pending");
                         if (pending != null)
                         {
                             // While an order is pending, the Pix payment is checked before the
@@ -153,7 +123,7 @@ namespace Eltavan.Studio
                 Release candidate = null;
                 if (state.State == LibraryState.Available)
                 {
-                    try { candidate = await Task.Run(() => store.Release()); }
+                    try { candidate = await Task.Run(() => store.Manifest()); }
                     catch (StoreError error)
                     {
                         // A 403 is tolerated here and leaves candidate null.

@@ -28,7 +28,7 @@ internal sealed partial class Launcher : Form
         try
         {
             if (session.Length == 0 || session != store.Token) return;
-            long seconds = await Task.Run(() => store.ReportActivity(session, ticket, elapsed));
+            long seconds = await Task.Run(() => store.Activity(ticket, elapsed, session));
             if (account != null && store.Token == session)
             {
                 if (final || activityTicket == ticket)
@@ -193,7 +193,7 @@ internal sealed partial class Launcher : Form
         progress.Visible = true;
         status.Text = "Baixando HOSPZU…";
         int lastPercent = -1;
-        IProgress<int> report = new Progress<int>(ShowProgress);
+        IProgress<int> report = new Progress<int>(ShowTransfer);
         await Task.Run(() => Installation.Install(store, selected, bytes =>
         {
             // 100L forces 64-bit math, e.g. 750,000,000 of 3,000,000,000 bytes gives 25.
@@ -208,7 +208,7 @@ internal sealed partial class Launcher : Form
     }
     private async void SignOutClick(object sender, EventArgs e)
     {
-        await Run(SignOut);
+        await Run(SignOutCore);
     }
     private async void Hub(string action)
     {

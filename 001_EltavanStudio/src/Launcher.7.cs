@@ -41,6 +41,18 @@ namespace Eltavan.Studio {
             internal async void InstallButton_Click(object sender, EventArgs e) { await sl.Run(InstallExpansion); }
         }
 
+        private sealed partial class bx {
+            private readonly Launcher sl;
+            private readonly string product;
+
+            internal bx(Launcher launcher, string expansion) {
+                sl = launcher;
+                product = expansion;
+            }
+        }
+
+        private void OpenProduct(string product) { new bx(this, product).InstallButton_Click(this, EventArgs.Empty); }
+
         private async void CheckoutButton_Click(object sender, EventArgs e) { await RequestRefund(); }
 
         private async Task RequestRefund() {

@@ -1740,7 +1740,7 @@ namespace Eltavan.Studio {
 			return CheckoutAction(caption, primary ? CheckoutButton.Kind.Primary : CheckoutButton.Kind.Secondary, null);
 		}
 
-		internal static CheckoutButton CheckoutAction(string caption, CheckoutButton.Kind kind, string lead) {
+		internal static CheckoutButton CheckoutAction(string caption, CheckoutButton.Kind kind, string lead = null) {
 			CheckoutButton button = new CheckoutButton(kind) { Lead = lead };
 			button.Text = button.AccessibleName = caption;
 			return button;

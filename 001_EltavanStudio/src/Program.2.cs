@@ -103,12 +103,12 @@ namespace Eltavan.Studio
 
         private async void OnActionClick(object sender, EventArgs e)
         {
-            await Run(PerformAction);
+            await Run(ProductAction);
         }
 
         private async void OnSignOutClick(object sender, EventArgs e)
         {
-            await Run(SignOut);
+            await Run(SignOutCore);
         }
 
         private async void OnPollTick(object sender, EventArgs e)

@@ -372,7 +372,7 @@ namespace Eltavan.Studio
                 // A row with no license_status counts as active, and a row with no released key
                 // counts as released. The first row that is suspended, revoked or active decides
                 // the state. Rows that decide nothing only mark that the game is present.
-                if ((!row.ContainsKey("license_status") || license == "active") && Flag(row, "active")) return Flag(row, "available") && (!row.ContainsKey("released") || Flag(row, "released")) ? LibraryState.Ready : LibraryState.Inactive;
+                if ((!row.ContainsKey("license_status") || license == "active") && Flag(row, "active")) return Flag(row, "available") && (!row.ContainsKey("released") || Flag(row, "released")) ? LibraryState.Available : LibraryState.Inactive;
                 hasGame = true;
             }
             object ordersObject;
@@ -386,8 +386,8 @@ namespace Eltavan.Studio
                 switch (Text(row, "status"))
                 {
                     // A paid order whose licence is active but not available reads as Inactive
-                    // rather than Paid.
-                    case "paid": return Text(row, "license_status") == "active" && !Flag(row, "available") ? LibraryState.Inactive : LibraryState.Paid;
+                    // rather than Coming.
+                    case "paid": return Text(row, "license_status") == "active" && !Flag(row, "available") ? LibraryState.Inactive : LibraryState.Coming;
                     case "pending": return LibraryState.Pending;
                     case "refunded": return LibraryState.Refunded;
                     case "contested": return LibraryState.Contested;

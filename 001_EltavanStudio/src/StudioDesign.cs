@@ -12,7 +12,7 @@ namespace Eltavan.Studio {
    Accent=Color.FromArgb(213,239,136);
   static readonly Dictionary<string,Image> images=new Dictionary<string,Image>();
   static readonly Dictionary<string,Font> fonts=new Dictionary<string,Font>();
-  internal static Font Face(float pt,bool strong,string family="Segoe UI"){
+  internal static Font Face(float pt,bool strong=false,string family="Segoe UI"){
    var key=family+pt.ToString()+strong.ToString();Font font;
    // Fonts are cached per family, size and weight and handed out shared, so callers must not
    // dispose them.
@@ -53,7 +53,7 @@ namespace Eltavan.Studio {
    if(box.Width<1||box.Height<1)return;
    using(var b=new LinearGradientBrush(box,first,last,angle))g.FillRectangle(b,box);
   }
-  internal static Label Text(string value,float pt,bool strong=false){
+  internal static Label Text(string value,float pt=10,bool strong=false){
    return new Label{Text=value,ForeColor=Ink,BackColor=Color.Transparent,Font=Face(pt,strong,"Segoe UI"),AutoSize=false,UseMnemonic=false,AutoEllipsis=true,TextAlign=ContentAlignment.MiddleLeft};
   }
   internal static Button Action(string caption,bool primary=false){

@@ -235,14 +235,14 @@ namespace Eltavan.Studio {
 		}
 
 		/// <summary>
-		/// Only I/O, access, security, COM and type-load errors are swallowed. Anything else
+		/// Only I/O, access, security, COM, type-load and not-implemented errors are swallowed. Anything else
 		/// propagates.
 		/// </summary>
 		static void Optional(Action action) {
 			try {
 				action();
 			} catch (Exception exception) {
-				if (!(exception is IOException) && !(exception is UnauthorizedAccessException) && !(exception is SecurityException) && !(exception is COMException) && !(exception is TypeLoadException)) {
+				if (!(exception is IOException) && !(exception is UnauthorizedAccessException) && !(exception is SecurityException) && !(exception is COMException) && !(exception is TypeLoadException) && !(exception is NotImplementedException)) {
 					throw;
 				}
 			}

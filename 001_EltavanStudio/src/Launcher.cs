@@ -268,8 +268,13 @@ sealed class LauncherActivation : IDisposable
         get
         {
             using (WindowsIdentity token = WindowsIdentity.GetCurrent())
-                return @"Local\EltavanStudio.RaldeTix.exe." +
-                       token.User.Value;
+            {
+                string user;
+                // Where the runtime has no SID for the account, the account name stands in.
+                try { user = token.User.Value; }
+                catch (NotImplementedException) { user = token.Name; }
+                return @"Local\EltavanStudio.RaldeTix.exe." + user;
+            }
         }
     }
     private readonly Mutex instance;

@@ -1352,7 +1352,7 @@ namespace Eltavan.Studio {
 			inputs.Add(key, input);
 			// The hint is sent to the native handle. Re-sending it on every HandleCreated keeps it
 			// when the handle is recreated.
-			EventHandler cue = delegate { SendMessage(input.Handle, 0x1501, new IntPtr(1), hint); };
+			EventHandler cue = delegate { try { SendMessage(input.Handle, 0x1501, new IntPtr(1), hint); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { } };
 			if (input.IsHandleCreated) cue(input, EventArgs.Empty);
 			input.HandleCreated += cue;
 			input.Enter += delegate { box.Lit = true; glyph.Tint = Lime; };

@@ -116,7 +116,7 @@ internal sealed partial class Launcher : Form {
         hubSearchIcon.Font = StudioDesign.Face(13f, false, "Segoe MDL2 Assets");
         hubSearchIcon.TextAlign = ContentAlignment.MiddleCenter;
         // Set in HandleCreated so the cue is applied again whenever the handle is recreated.
-        hubQuery.HandleCreated += (_, __) => SetSearchCue(hubQuery.Handle, 0x1501, new IntPtr(1), "Buscar jogos, DLCs e novidades...");
+        hubQuery.HandleCreated += (_, __) => { try { SetSearchCue(hubQuery.Handle, 0x1501, new IntPtr(1), "Buscar jogos, DLCs e novidades..."); } catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { } };
         hubSearchBox.Click += (_, __) => hubQuery.Focus();
         hubSearchIcon.Click += (_, __) => hubQuery.Focus();
         hubQuery.TextChanged += (_, __) => HubFilter();

@@ -1,0 +1,49 @@
+#!/usr/bin/env bash
+# Builds RaldeTix.exe, its payment helper and the tests, starts what the tests need (an X display,
+# the stand-in store) and runs every test under Mono. The last line is "N passed, N failed".
+set -euo pipefail
+cd "$(dirname "$0")"
+root=$(pwd)
+
+need=()
+for package in mono-devel libgdiplus ca-certificates-mono xvfb xdotool openssl; do
+  dpkg -s "$package" >/dev/null 2>&1 || need+=("$package")
+done
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+
+dotnet build tests/Eltavan.Studio.Tests.csproj -c Release -nologo -v q
+
+pids=()
+cleanup() { for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; done; }
+trap cleanup EXIT
+
+display=90
+while [ -e "/tmp/.X11-unix/X$display" ] || [ -e "/tmp/.X$display-lock" ]; do display=$((display + 1)); done
+Xvfb ":$display" -screen 0 1600x1000x24 -nolisten tcp >/dev/null 2>&1 &
+pids+=($!)
+export DISPLAY=":$display"
+
+# Every run gets a throwaway home: no launcher folder, Mono registry or saved session is touched.
+run=$(mktemp -d)
+export HOME="$run/home" XDG_DATA_HOME="$run/home/.local/share" XDG_CONFIG_HOME="$run/home/.config" MONO_IOMAP=all
+mkdir -p "$XDG_DATA_HOME" "$XDG_CONFIG_HOME"
+
+out="$root/tests/bin/Release/net48"
+set +e
+(cd "$out" && mono xunit.console.exe Eltavan.Studio.Tests.dll -noshadow -parallel none -xml "$run/results.xml" 2>&1 \
+  | grep -v -e '^  at ' -e '^X11 Error' -e '^  Error: Bad' -e '^  Request: ' -e '^  Resource ID: ' -e '^  Serial: ' -e '^  Hwnd: ' -e '^  Control: ')
+set -e
+python3 - "$run/results.xml" <<'PY'
+import sys, xml.etree.ElementTree as tree
+try:
+    runs = tree.parse(sys.argv[1]).getroot().findall("assembly")
+except Exception:
+    runs = []
+passed = sum(int(a.get("passed", 0)) for a in runs)
+failed = sum(int(a.get("failed", 0)) + int(a.get("errors", 0)) for a in runs) if runs else 1
+print(f"{passed} passed, {failed} failed")
+sys.exit(1 if failed else 0)
+PY

@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 root=$(pwd)
 
 need=()
-for package in mono-devel libgdiplus ca-certificates-mono xvfb xdotool openssl; do
+for package in mono-devel libgdiplus ca-certificates-mono xvfb xdotool openssl curl; do
   dpkg -s "$package" >/dev/null 2>&1 || need+=("$package")
 done
 if [ ${#need[@]} -gt 0 ]; then
@@ -15,6 +15,9 @@ if [ ${#need[@]} -gt 0 ]; then
 fi
 
 dotnet build tests/Eltavan.Studio.Tests.csproj -c Release -nologo -v q
+dotnet build stubs/game/Game.csproj -c Release -nologo -v q
+dotnet build stubs/store/Store.csproj -c Release -nologo -v q
+stubs/setup.sh
 
 pids=()
 cleanup() { for pid in "${pids[@]}"; do kill "$pid" 2>/dev/null || true; done; }
@@ -26,14 +29,18 @@ Xvfb ":$display" -screen 0 1600x1000x24 -nolisten tcp >/dev/null 2>&1 &
 pids+=($!)
 export DISPLAY=":$display"
 
-# Every run gets a throwaway home: no launcher folder, Mono registry or saved session is touched.
 run=$(mktemp -d)
+dotnet stubs/store/bin/Release/net10.0/EltavanStoreStandIn.dll >"$run/store.log" 2>&1 &
+pids+=($!)
+for _ in $(seq 100); do curl -sf https://eltavanstudio.com/api/v1/catalog >/dev/null && break; sleep 0.2; done
+
+# Every run gets a throwaway home: no launcher folder, Mono registry or saved session is touched.
 export HOME="$run/home" XDG_DATA_HOME="$run/home/.local/share" XDG_CONFIG_HOME="$run/home/.config" MONO_IOMAP=all
 mkdir -p "$XDG_DATA_HOME" "$XDG_CONFIG_HOME"
 
 out="$root/tests/bin/Release/net48"
 set +e
-(cd "$out" && mono xunit.console.exe Eltavan.Studio.Tests.dll -noshadow -parallel none -xml "$run/results.xml" 2>&1 \
+(cd "$out" && mono xunit.console.exe Eltavan.Studio.Tests.dll -noshadow -parallel none ${TEST_FILTER:-} -xml "$run/results.xml" 2>&1 \
   | grep -v -e '^  at ' -e '^X11 Error' -e '^  Error: Bad' -e '^  Request: ' -e '^  Resource ID: ' -e '^  Serial: ' -e '^  Hwnd: ' -e '^  Control: ')
 set -e
 python3 - "$run/results.xml" <<'PY'

@@ -26,6 +26,7 @@ internal static class Ui
             finally
             {
                 foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
+                Pump(300);
             }
         });
         thread.SetApartmentState(ApartmentState.STA);

@@ -14,24 +14,46 @@ namespace Eltavan.Studio.Tests;
 /// </summary>
 internal static class Ui
 {
-    /// <summary>Runs body on a fresh STA thread with a Windows Forms context; its failure is rethrown here.</summary>
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> work = new System.Collections.Concurrent.BlockingCollection<Action>();
+    static Thread thread;
+
+    /// <summary>
+    /// Runs body on the one STA thread that owns every window of the tests (Mono's Windows Forms
+    /// keeps to the thread that made its first window); its failure is rethrown here.
+    /// </summary>
     internal static void Run(Action body)
     {
-        Exception failure = null;
-        var thread = new Thread(() =>
+        lock (work)
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            if (thread == null)
+            {
+                thread = new Thread(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                    while (true)
+                    {
+                        if (work.TryTake(out var next, 10)) next();
+                        Application.DoEvents();
+                    }
+                }) { IsBackground = true };
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+            }
+        }
+        Exception failure = null;
+        using var done = new ManualResetEventSlim();
+        work.Add(() =>
+        {
             try { body(); }
             catch (Exception error) { failure = error; }
             finally
             {
                 foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
                 Pump(300);
+                done.Set();
             }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        done.Wait();
         if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
     }
 

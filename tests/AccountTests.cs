@@ -20,7 +20,10 @@ public class AccountTests
         Ui.Field<CheckBox>(launcher, "remember").Checked = remember;
         Ui.Click(Ui.Field<Button>(launcher, "enter"));
         Ui.Until(() => Ui.Field<AccountInfo>(launcher, "account") != null && !Ui.Field<bool>(launcher, "busy"), "a biblioteca depois de entrar");
+        LastToken = Ui.Field<Store>(launcher, "store").Token;
     }
+
+    internal static string LastToken;
 
     static ToolStripItem MenuItem(Launcher launcher, string text)
     {

@@ -150,6 +150,14 @@ internal static class Ui
         timer.Start();
     }
 
+    /// <summary>Calls step on every timer tick, also inside modal loops, until it returns true.</summary>
+    internal static void During(Func<bool> step)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += delegate { if (step()) timer.Dispose(); };
+        timer.Start();
+    }
+
     /// <summary>Answers the next message box with the button that has this caption.</summary>
     internal static void Answer(string caption, Action<string> seen = null)
     {

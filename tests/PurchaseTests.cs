@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
@@ -18,7 +19,7 @@ public class PurchaseTests
     static Button Shown(Control root, string text) => Ui.All(root).OfType<Button>().FirstOrDefault(item => item.Text == text && item.Visible && item.Enabled);
 
     /// <summary>Fills the buyer page of the open checkout and sends it; returns the order id once the Pix shows.</summary>
-    static void Buy(LauncherCheckout checkout, System.Action<string> shown)
+    static void Buy(LauncherCheckout checkout, Action<string> shown)
     {
         Ui.During(() =>
         {
@@ -113,8 +114,7 @@ public class PurchaseTests
             string number = null;
             Ui.WhenOpen<RefundRequestDialog>(dialog =>
             {
-                var card = Ui.All(dialog).OfType<ReasonCard>().First(item => item.Code == "engano");
-                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(card, new object[] { System.EventArgs.Empty });
+                Ui.Click(Ui.All(dialog).OfType<ReasonCard>().First(item => item.Code == "engano"), EventArgs.Empty);
                 Ui.Field<TextBox>(dialog, "details").Text = "Comprei sem querer pelo launcher.";
                 Shown(dialog, "Enviar solicitação").PerformClick();
                 Ui.During(() =>
@@ -149,6 +149,87 @@ public class PurchaseTests
             Ui.Until(() => Ui.Field<Label>(launcher, "footer").Text == "O Vigia instalado.", "a expansão instalada", 90);
             var folder = System.IO.Path.Combine(Installation.Root, "games", "o-vigia");
             Assert.Single(System.IO.Directory.GetDirectories(folder), path => System.IO.File.Exists(System.IO.Path.Combine(path, ".eltavan-installed")));
+            Ui.Close(launcher);
+        });
+    }
+
+    [Fact]
+    public void AChangedPriceReloadsTheBuyerPageWithTheNewTotal()
+    {
+        StandIn.Reset();
+        Ui.Run(() =>
+        {
+            var launcher = SignedIn();
+            string note = null, name = null, price = null;
+            Ui.WhenOpen<LauncherCheckout>(checkout => Ui.During(() =>
+            {
+                var send = Shown(checkout, "Continuar com o Pix");
+                if (send == null) return false;
+                StandIn.Admin("price", new { price_cents = 5490 });
+                var inputs = Ui.Field<Dictionary<string, TextBox>>(checkout, "inputs");
+                inputs["full_name"].Text = "Helena Duarte";
+                inputs["cpf"].Text = "12345678909";
+                send.PerformClick();
+                Ui.During(() =>
+                {
+                    if (Ui.Field<bool>(checkout, "sending")) return false;
+                    note = Ui.Field<Label>(checkout, "note").Text;
+                    name = Ui.Field<Dictionary<string, TextBox>>(checkout, "inputs")["full_name"].Text;
+                    price = Ui.Field<string>(checkout, "priceText");
+                    checkout.Close();
+                    return true;
+                });
+                return true;
+            }));
+            Ui.Click(Ui.Field<ShowcasePage>(launcher, "homeShowcase").Controls.Cast<Control>().SelectMany(Ui.All).OfType<Button>().First(item => item.Text == "Comprar agora"));
+            Ui.Until(() => note != null && !Ui.Field<bool>(launcher, "busy"), "o aviso do preço", 60);
+            Assert.Equal("O preço mudou. Confira o novo total antes de continuar.", note);
+            Assert.Equal("Helena Duarte", name);
+            Assert.Equal("R$ 54,90", price);
+            Assert.Equal(LibraryState.Missing, Ui.Field<LibraryState>(launcher, "lastState"));
+            Ui.Close(launcher);
+        });
+    }
+
+    [Fact]
+    public void TheRefundDialogShowsTheStoresRefusalsAndLocksWhereARetryCannotHelp()
+    {
+        StandIn.Reset();
+        Ui.Run(() =>
+        {
+            var launcher = SignedIn();
+            var store = Ui.Field<Store>(launcher, "store");
+            var canceled = PendingOrder(launcher);
+            var paid = PendingOrder(launcher);
+            StandIn.Admin("orders/" + paid + "/paid");
+            System.Threading.Tasks.Task.Run(() => store.RequestRefund(paid, "engano", "Comprei sem querer pelo launcher.")).Wait();
+
+            (string Problem, bool Send, bool Refresh) Attempt(Store client, string id)
+            {
+                string problem = null;
+                bool send = false;
+                Ui.WhenOpen<RefundRequestDialog>(dialog =>
+                {
+                    Ui.Click(Ui.All(dialog).OfType<ReasonCard>().First(card => card.Code == "engano"), EventArgs.Empty);
+                    Ui.Field<TextBox>(dialog, "details").Text = "Comprei sem querer pelo launcher.";
+                    Shown(dialog, "Enviar solicitação").PerformClick();
+                    Ui.During(() =>
+                    {
+                        if (Ui.Field<bool>(dialog, "sending")) return false;
+                        problem = Ui.Field<Label>(dialog, "problem").Text;
+                        send = Ui.Field<Control>(dialog, "send").Enabled;
+                        dialog.Close();
+                        return true;
+                    });
+                });
+                RefundRequestDialog.ShowFor(launcher, client, new StoreOrder { Id = id, Product = "hospzu", Status = "paid" }, out var refresh);
+                return (problem, send, refresh);
+            }
+
+            Assert.Equal(("Já existe uma solicitação de reembolso para este pedido.", false, true), Attempt(store, paid));
+            Assert.Equal(("Este pedido não pode ser reembolsado.", false, true), Attempt(store, canceled));
+            Assert.Equal(("Pedido não encontrado nesta conta.", false, true), Attempt(store, "cs_" + new string('0', 32)));
+            Assert.Equal(("Entre novamente com o e-mail e a senha da loja.", true, true), Attempt(new Store { Token = "expirado" }, paid));
             Ui.Close(launcher);
         });
     }

@@ -137,12 +137,12 @@ internal static class Ui
     }
 
     /// <summary>Runs act on the first open form of type T once it shows, inside any modal loop.</summary>
-    internal static void WhenOpen<T>(Action<T> act) where T : Form
+    internal static void WhenOpen<T>(Action<T> act, Func<T, bool> match = null) where T : Form
     {
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += delegate
         {
-            var form = Application.OpenForms.OfType<T>().FirstOrDefault(item => item.Visible);
+            var form = Application.OpenForms.OfType<T>().FirstOrDefault(item => item.Visible && (match == null || match(item)));
             if (form == null) return;
             timer.Dispose();
             act(form);
@@ -171,6 +171,17 @@ internal static class Ui
             All(box).OfType<Button>().First(button => button.Text.Replace("&", "") == caption).PerformClick();
         };
         timer.Start();
+    }
+
+    /// <summary>Raises a key press on the control as the keyboard would.</summary>
+    internal static void Key(Control control, Keys key)
+    {
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { new KeyEventArgs(key) });
+    }
+
+    internal static void Click(Control control, EventArgs _)
+    {
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
     }
 
     internal static void Close(Form form)

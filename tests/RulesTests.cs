@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Text;
 using System.Web.Script.Serialization;
@@ -142,5 +143,67 @@ public class RulesTests
         Assert.Equal(30000, Launcher.PollInterval(LibraryState.Pending, true));
         Assert.Equal(60000, Launcher.PollInterval(LibraryState.Available));
         Assert.Equal(12000, Launcher.PollInterval(LibraryState.Missing));
+    }
+
+    static byte[] Zip(params (string Name, string Text)[] entries)
+    {
+        using var buffer = new MemoryStream();
+        using (var zip = new System.IO.Compression.ZipArchive(buffer, System.IO.Compression.ZipArchiveMode.Create, true))
+            foreach (var (name, text) in entries)
+                using (var writer = new StreamWriter(zip.CreateEntry(name).Open())) writer.Write(text);
+        return buffer.ToArray();
+    }
+
+    static string Sha(byte[] bytes)
+    {
+        using var hash = System.Security.Cryptography.SHA256.Create();
+        return System.BitConverter.ToString(hash.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
+    }
+
+    static Release For(byte[] package, long size = -1, params (string Name, string Text)[] files)
+    {
+        var index = string.Join(",", files.Select(file => "\"" + file.Name + "\":\"" + Sha(Encoding.UTF8.GetBytes(file.Text)) + "\""));
+        return new Release(Manifest(Release(sha: Sha(package), size: (size < 0 ? package.Length : size).ToString(), files: "{" + index + "}")));
+    }
+
+    [Fact]
+    public void UnpackAndVerifyFilesRefuseWhatDiffersFromTheManifest()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), System.Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var game = ("Game/Run.exe", "jogo");
+        string Unpacked(byte[] package, Release release)
+        {
+            var file = Path.Combine(folder, System.Guid.NewGuid().ToString("N") + ".zip");
+            var target = Path.Combine(folder, System.Guid.NewGuid().ToString("N"));
+            File.WriteAllBytes(file, package);
+            Installation.Unpack(file, target, release, () => { });
+            return target;
+        }
+        var good = Zip(game, ("Game/data.txt", "dados"));
+        var release = For(good, -1, game, ("Game/data.txt", "dados"));
+        var stage = Unpacked(good, release);
+        Installation.VerifyFiles(release, stage, false, null);
+
+        Assert.Contains("SHA-256", Assert.Throws<InvalidDataException>(() => Unpacked(good, For(good, good.Length + 1, game))).Message);
+        var other = Zip(game, ("Game/data.txt", "dadoz"));
+        Assert.Contains("SHA-256", Assert.Throws<InvalidDataException>(() => Unpacked(other, new Release(Manifest(Release(sha: Sha(good), size: other.Length.ToString()))))).Message);
+        var twice = Zip(game, ("Game/A.txt", "1"), ("game/a.TXT", "2"));
+        Assert.Equal("O pacote repete um caminho.", Assert.Throws<InvalidDataException>(() => Unpacked(twice, For(twice, -1, game))).Message);
+        var escaping = Zip(game, ("../fora.txt", "x"));
+        Assert.Equal("O pacote contém um caminho inválido.", Assert.Throws<InvalidDataException>(() => Unpacked(escaping, For(escaping, -1, game))).Message);
+
+        File.WriteAllText(Path.Combine(stage, "Game", "extra.txt"), "x");
+        Assert.Throws<InvalidDataException>(() => Installation.VerifyFiles(release, stage, false, null));
+        File.Delete(Path.Combine(stage, "Game", "extra.txt"));
+        Directory.CreateDirectory(Path.Combine(stage, "Saved", "Logs"));
+        File.WriteAllText(Path.Combine(stage, "Saved", "Logs", "jogo.log"), "x");
+        Installation.VerifyFiles(release, stage, true, null);
+        Assert.Throws<InvalidDataException>(() => Installation.VerifyFiles(release, stage, false, null));
+        File.WriteAllText(Path.Combine(stage, "Game", "data.txt"), "alterado");
+        Assert.Throws<InvalidDataException>(() => Installation.VerifyFiles(release, stage, true, null));
+        File.Delete(Path.Combine(stage, "Game", "data.txt"));
+        Assert.Throws<InvalidDataException>(() => Installation.VerifyFiles(release, stage, true, null));
+        Directory.Delete(folder, true);
     }
 }

@@ -111,6 +111,10 @@ public class GameTests
             File.WriteAllText(save, "Cela 7");
             Ui.Click(launcher, "Gerenciar instalação");
             Assert.Equal(4, Ui.Field<int>(launcher, "tab"));
+            // No file manager here: opening the folder ends in the launcher's own notice.
+            Ui.Click(launcher, "Abrir pasta");
+            Ui.Until(() => !Ui.Field<bool>(launcher, "busy"), "a tentativa de abrir a pasta");
+            Assert.Equal("Não foi possível concluir a operação. Confira a conexão e o espaço livre.", Ui.Field<Label>(launcher, "footer").Text);
             string asked = null;
             Ui.Answer("Yes", text => asked = text);
             // Mono draws the message box text itself; its title and buttons are what can be read.

@@ -179,7 +179,7 @@ sealed class Account
 sealed class Order
 {
     internal string Id, Product, Status, PixCode, Qr, PaymentId, RefundStatus, RefundId, Email;
-    internal long Amount, Created, Expires;
+    internal long Amount, Created, Expires, Confirmed;
 }
 
 sealed class LauncherFile
@@ -339,7 +339,7 @@ sealed class StoreState
     object PixAnswer(Order order, bool statusOnly)
     {
         if (order.Status == "paid")
-            return new { owned = true, id = order.Id, order_id = order.Id, status = "paid", amount = order.Amount, currency = "BRL", email = order.Email, asaas_payment_id = order.PaymentId };
+            return new { owned = true, id = order.Id, order_id = order.Id, status = "paid", amount = order.Amount, currency = "BRL", email = order.Email, asaas_payment_id = order.PaymentId, confirmed_at = order.Confirmed };
         return new
         {
             id = order.Id,
@@ -489,6 +489,7 @@ sealed class StoreState
                 if (order == null) continue;
                 order.Status = "paid";
                 order.PaymentId = "pay_" + Random(8);
+                order.Confirmed = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 account.Owned.Add(order.Product);
                 return true;
             }

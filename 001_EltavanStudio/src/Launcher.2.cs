@@ -328,8 +328,9 @@ namespace Eltavan.Studio {
       // The earlier failure is cleared first, so a successful check leaves no stale block message.
       verificationFailure = ""; Notice("Confirmando sua licença…");
       try {
-        // RefreshLibrary fills account, state, release and catalog from one library read.
-        await RefreshLibrary();
+        // RefreshLibrary fills account, state, release and catalog from one library read, under
+        // the "Verificando a licença" cover.
+        await VerifyAccountAccess();
       } catch (Exception exception) { StoreError error = exception as StoreError ?? new StoreError(500, "Falha inesperada.");
         // A 401 drops the stored account. Status 0 gets a connection hint, and every other status
         // shows the server's own message.

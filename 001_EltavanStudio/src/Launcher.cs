@@ -273,7 +273,8 @@ sealed class LauncherActivation : IDisposable
                 // Where the runtime has no SID for the account, the account name stands in.
                 try { user = token.User.Value; }
                 catch (NotImplementedException) { user = token.Name; }
-                return @"Local\EltavanStudio.RaldeTix.exe." + user;
+                return @"Local\EltavanStudio.RaldeTix.exe." +
+                       user;
             }
         }
     }

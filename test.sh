@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 root=$(pwd)
 
 need=()
-for package in mono-devel libgdiplus ca-certificates-mono xvfb xdotool openssl curl; do
+for package in mono-devel libgdiplus ca-certificates-mono xvfb xdotool openssl curl procps; do
   dpkg -s "$package" >/dev/null 2>&1 || need+=("$package")
 done
 if [ ${#need[@]} -gt 0 ]; then
@@ -43,14 +43,11 @@ set +e
 (cd "$out" && mono xunit.console.exe Eltavan.Studio.Tests.dll -noshadow -parallel none ${TEST_FILTER:-} -xml "$run/results.xml" 2>&1 \
   | grep -v -e '^  at ' -e '^X11 Error' -e '^  Error: Bad' -e '^  Request: ' -e '^  Resource ID: ' -e '^  Serial: ' -e '^  Hwnd: ' -e '^  Control: ')
 set -e
-python3 - "$run/results.xml" <<'PY'
-import sys, xml.etree.ElementTree as tree
-try:
-    runs = tree.parse(sys.argv[1]).getroot().findall("assembly")
-except Exception:
-    runs = []
-passed = sum(int(a.get("passed", 0)) for a in runs)
-failed = sum(int(a.get("failed", 0)) + int(a.get("errors", 0)) for a in runs) if runs else 1
-print(f"{passed} passed, {failed} failed")
-sys.exit(1 if failed else 0)
-PY
+passed=0; failed=1
+if [ -f "$run/results.xml" ]; then
+  line=$(grep -o '<assembly [^>]*>' "$run/results.xml" | head -n 1)
+  value() { echo "$line" | grep -o " $1=\"[0-9]*\"" | grep -o '[0-9]*'; }
+  passed=$(value passed); failed=$(( $(value failed) + $(value errors) ))
+fi
+echo "$passed passed, $failed failed"
+[ "$failed" -eq 0 ]

@@ -93,6 +93,19 @@ public class PurchaseTests
             Ui.Click(Ui.Field<Button>(launcher, "refresh"));
             Ui.Until(() => Ui.Field<LibraryState>(launcher, "lastState") == LibraryState.Pending && !Ui.Field<bool>(launcher, "busy"), "o pedido pendente");
             Assert.Equal("Ver Pix do pedido", Ui.Field<Button>(launcher, "storeBuy").Text);
+            string resumed = null;
+            Ui.WhenOpen<LauncherCheckout>(checkout => Ui.During(() =>
+            {
+                resumed = Ui.Field<string>(checkout, "orderId");
+                if (resumed == null) return false;
+                checkout.Close();
+                return true;
+            }));
+            Ui.Click(Ui.Find<NavButton>(launcher, item => item.Text == "Loja"));
+            Ui.Click(Ui.Find<Button>(Ui.Field<ShowcasePage>(launcher, "shopShowcase"), item => item.Text == "Ver detalhes" && item.Visible));
+            Ui.Click(Ui.Field<Button>(launcher, "storeBuy"));
+            Ui.Until(() => resumed != null && !Ui.Field<bool>(launcher, "busy"), "o Pix do pedido retomado");
+            Assert.Equal(order, resumed);
             StandIn.Admin("orders/" + order + "/paid");
             Ui.Until(() => Ui.Field<LibraryState>(launcher, "lastState") == LibraryState.Available, "a atualização em segundo plano", 60);
             Ui.Close(launcher);
@@ -111,6 +124,9 @@ public class PurchaseTests
             Ui.Click(Ui.Field<Button>(launcher, "refresh"));
             var action = Ui.Field<Button>(launcher, "refundAction");
             Ui.Until(() => action.Visible && action.Enabled, "o botão de reembolso");
+            var ids = Ui.All(Ui.Field<OrderReferences>(launcher, "historyIds")).OfType<TextBox>().Select(box => box.Text).ToArray();
+            Assert.StartsWith("cs_", ids[0]);
+            Assert.StartsWith("pay_", ids[1]);
             string number = null;
             Ui.WhenOpen<RefundRequestDialog>(dialog =>
             {

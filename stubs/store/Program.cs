@@ -264,25 +264,22 @@ sealed class StoreState
         return release;
     }
 
+    /// <summary>The launcher file served, with its file version unless another is given.</summary>
+    static LauncherFile ReadLauncher(string path, string version)
+    {
+        var bytes = File.ReadAllBytes(path);
+        var info = FileVersionInfo.GetVersionInfo(path);
+        return new LauncherFile { Bytes = bytes, Sha = Sha(bytes), Version = version ?? $"{info.FileMajorPart}.{info.FileMinorPart}.{info.FileBuildPart}.{info.FilePrivatePart}" };
+    }
+
     internal LauncherFile Launcher()
     {
-        lock (this)
-        {
-            if (launcher != null) return launcher;
-            var bytes = File.ReadAllBytes(launcherPath);
-            var info = FileVersionInfo.GetVersionInfo(launcherPath);
-            return launcher = new LauncherFile { Bytes = bytes, Sha = Sha(bytes), Version = $"{info.FileMajorPart}.{info.FileMinorPart}.{info.FileBuildPart}.{info.FilePrivatePart}" };
-        }
+        lock (this) return launcher ??= ReadLauncher(launcherPath, null);
     }
 
     internal void ServeLauncher(string path, string version)
     {
-        lock (this)
-        {
-            var bytes = File.ReadAllBytes(path ?? launcherPath);
-            var info = FileVersionInfo.GetVersionInfo(path ?? launcherPath);
-            launcher = new LauncherFile { Bytes = bytes, Sha = Sha(bytes), Version = version ?? $"{info.FileMajorPart}.{info.FileMinorPart}.{info.FileBuildPart}.{info.FilePrivatePart}" };
-        }
+        lock (this) launcher = ReadLauncher(path ?? launcherPath, version);
     }
 
     internal string Login(string email, string password)

@@ -132,7 +132,7 @@ public class BrowseTests
                 }
                 Ui.Key(window, Keys.Escape);
             }, form => form.KeyPreview && form != launcher);
-            Ui.Click(Ui.Field<PictureBox>(launcher, "screenshot"), EventArgs.Empty);
+            Ui.RaiseClick(Ui.Field<PictureBox>(launcher, "screenshot"));
             Assert.Equal(new[] { "Cela 7 — HOSPZU", "Ala de isolamento — HOSPZU", "Cela 7 — HOSPZU" }, titles);
             Assert.Equal(1, Ui.Field<int>(launcher, "galleryIndex"));
             var cards = Ui.Field<Panel[]>(launcher, "specCards");

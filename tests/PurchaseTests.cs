@@ -18,7 +18,7 @@ public class PurchaseTests
 
     static Button Shown(Control root, string text) => Ui.All(root).OfType<Button>().FirstOrDefault(item => item.Text == text && item.Visible && item.Enabled);
 
-    /// <summary>Fills the buyer page of the open checkout and sends it; returns the order id once the Pix shows.</summary>
+    /// <summary>Fills the buyer page of the open checkout and sends it; calls shown with the order id once the Pix shows.</summary>
     static void Buy(LauncherCheckout checkout, Action<string> shown)
     {
         Ui.During(() =>
@@ -130,7 +130,7 @@ public class PurchaseTests
             string number = null;
             Ui.WhenOpen<RefundRequestDialog>(dialog =>
             {
-                Ui.Click(Ui.All(dialog).OfType<ReasonCard>().First(item => item.Code == "engano"), EventArgs.Empty);
+                Ui.RaiseClick(Ui.All(dialog).OfType<ReasonCard>().First(item => item.Code == "engano"));
                 Ui.Field<TextBox>(dialog, "details").Text = "Comprei sem querer pelo launcher.";
                 Shown(dialog, "Enviar solicitação").PerformClick();
                 Ui.During(() =>
@@ -226,7 +226,7 @@ public class PurchaseTests
                 bool send = false;
                 Ui.WhenOpen<RefundRequestDialog>(dialog =>
                 {
-                    Ui.Click(Ui.All(dialog).OfType<ReasonCard>().First(card => card.Code == "engano"), EventArgs.Empty);
+                    Ui.RaiseClick(Ui.All(dialog).OfType<ReasonCard>().First(card => card.Code == "engano"));
                     Ui.Field<TextBox>(dialog, "details").Text = "Comprei sem querer pelo launcher.";
                     Shown(dialog, "Enviar solicitação").PerformClick();
                     Ui.During(() =>

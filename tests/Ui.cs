@@ -179,7 +179,8 @@ internal static class Ui
         typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { new KeyEventArgs(key) });
     }
 
-    internal static void Click(Control control, EventArgs _)
+    /// <summary>Raises Click on a control that has no PerformClick (a picture, a reason card).</summary>
+    internal static void RaiseClick(Control control)
     {
         typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
     }

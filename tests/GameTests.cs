@@ -77,22 +77,29 @@ public class GameTests
     }
 
     [Fact]
-    public void ATamperedFileTurnsPlayIntoRepairAndTheRepairRestoresIt()
+    public void ATamperedFileTurnsPlayIntoRepairAndTheRepairRestoresItKeepingTheSave()
     {
         StandIn.Reset();
         Ui.Run(() =>
         {
             var launcher = OwnedLibrary();
             Install(launcher);
-            var pak = Path.Combine(Installation.FindGameDirectory(), "PavilhaoCarmim", "Content", "Paks", "pakchunk0.txt");
+            var folder = Installation.FindGameDirectory();
+            var pak = Path.Combine(folder, "PavilhaoCarmim", "Content", "Paks", "pakchunk0.txt");
+            var save = Path.Combine(folder, "PavilhaoCarmim", "Saved", "SaveGames", "slot1.sav");
             var original = File.ReadAllText(pak);
             File.WriteAllText(pak, "alterado");
+            Directory.CreateDirectory(Path.GetDirectoryName(save));
+            File.WriteAllText(save, "Cela 7");
             Ui.Click(Ui.Field<Button>(launcher, "game"));
             Ui.Until(() => Ui.Field<Button>(launcher, "game").Text == "Reparar HOSPZU" && !Ui.Field<bool>(launcher, "busy"), "a oferta de reparo");
             Assert.Null(Ui.Field<System.Diagnostics.Process>(launcher, "launchedGame"));
             Assert.StartsWith("Os arquivos instalados diferem do manifesto", Ui.Field<Label>(launcher, "footer").Text);
             Install(launcher, "Reparar HOSPZU");
             Assert.Equal(original, File.ReadAllText(pak));
+            // The repaired copy takes the place of the old one and carries the save across.
+            Assert.Equal("Cela 7", File.ReadAllText(save));
+            Assert.Single(Directory.GetDirectories(Path.GetDirectoryName(folder)));
             Ui.Close(launcher);
         });
     }

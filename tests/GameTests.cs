@@ -155,6 +155,8 @@ public class GameTests
             Ui.Click(Ui.Field<Button>(launcher, "game"));
             Ui.Until(() => Ui.Field<System.Diagnostics.Process>(launcher, "launchedGame") != null, "o jogo iniciar");
             Assert.Equal("HOSPZU em execução.", Status(launcher).Text);
+            Assert.False(Ui.Field<Button>(launcher, "uninstallGame").Enabled);
+            Assert.False(Ui.Field<Button>(launcher, "leave").Enabled);
             Assert.NotEqual("", Ui.Field<string>(launcher, "activityTicket"));
             launcher.Close();
             Assert.False(launcher.Visible);

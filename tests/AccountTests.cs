@@ -15,15 +15,18 @@ public class AccountTests
     {
         Ui.Field<Button>(launcher, "hubProfile").PerformClick();
         Assert.True(Ui.Field<Panel>(launcher, "loginRoot").Visible);
-        Ui.Field<TextBox>(launcher, "email").Text = StandIn.Email;
-        Ui.Field<TextBox>(launcher, "password").Text = StandIn.Password;
         Ui.Field<CheckBox>(launcher, "remember").Checked = remember;
-        Ui.Click(Ui.Field<Button>(launcher, "enter"));
-        Ui.Until(() => Ui.Field<AccountInfo>(launcher, "account") != null && !Ui.Field<bool>(launcher, "busy"), "a biblioteca depois de entrar");
-        LastToken = Ui.Field<Store>(launcher, "store").Token;
+        EnterCredentials(launcher);
     }
 
-    internal static string LastToken;
+    /// <summary>Types the sample account into the shown sign-in screen and waits for the library.</summary>
+    internal static void EnterCredentials(Launcher launcher)
+    {
+        Ui.Field<TextBox>(launcher, "email").Text = StandIn.Email;
+        Ui.Field<TextBox>(launcher, "password").Text = StandIn.Password;
+        Ui.Click(Ui.Field<Button>(launcher, "enter"));
+        Ui.Until(() => Ui.Field<AccountInfo>(launcher, "account") != null && !Ui.Field<bool>(launcher, "busy"), "a biblioteca depois de entrar");
+    }
 
     static ToolStripItem MenuItem(Launcher launcher, string text)
     {

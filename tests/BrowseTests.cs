@@ -58,10 +58,8 @@ public class BrowseTests
             Ui.Click(launcher, "Voltar ao launcher");
             Rail(launcher, "Meus pedidos");
             Assert.True(login.Visible);
-            Ui.Field<TextBox>(launcher, "email").Text = StandIn.Email;
-            Ui.Field<TextBox>(launcher, "password").Text = StandIn.Password;
-            Ui.Click(Ui.Field<Button>(launcher, "enter"));
-            Ui.Until(() => !login.Visible && !Ui.Field<bool>(launcher, "busy"), "a entrada");
+            AccountTests.EnterCredentials(launcher);
+            Assert.False(login.Visible);
             Assert.Equal(2, Ui.Field<int>(launcher, "tab"));
             Assert.True(Ui.Field<Label>(launcher, "noOrders").Visible);
             Ui.Close(launcher);
@@ -105,10 +103,16 @@ public class BrowseTests
     static Launcher ProductPage()
     {
         var launcher = Ui.Open();
+        ShowProductPage(launcher);
+        return launcher;
+    }
+
+    /// <summary>Loja, then the shelf's "Ver detalhes".</summary>
+    internal static void ShowProductPage(Launcher launcher)
+    {
         Ui.Click(Ui.Find<NavButton>(launcher, item => item.Text == "Loja"));
         Ui.Click(Ui.Find<Button>(Ui.Field<ShowcasePage>(launcher, "shopShowcase"), item => item.Text == "Ver detalhes" && item.Visible));
         Assert.Equal(4, Ui.Field<int>(launcher, "tab"));
-        return launcher;
     }
 
     [Fact]

@@ -197,8 +197,8 @@ public class GameTests
         {
             var launcher = OwnedLibrary();
             Install(launcher);
+            SavedSession.Save(Ui.Field<Store>(launcher, "store").Token);
             Ui.Close(launcher);
-            SavedSession.Save(AccountTests.LastToken);
             // As Main does for --play-hospzu: the request reaches the form before it is shown.
             var requested = new Launcher(new Store());
             requested.OpenFromGame();

@@ -101,8 +101,7 @@ public class PurchaseTests
                 checkout.Close();
                 return true;
             }));
-            Ui.Click(Ui.Find<NavButton>(launcher, item => item.Text == "Loja"));
-            Ui.Click(Ui.Find<Button>(Ui.Field<ShowcasePage>(launcher, "shopShowcase"), item => item.Text == "Ver detalhes" && item.Visible));
+            BrowseTests.ShowProductPage(launcher);
             Ui.Click(Ui.Field<Button>(launcher, "storeBuy"));
             Ui.Until(() => resumed != null && !Ui.Field<bool>(launcher, "busy"), "o Pix do pedido retomado");
             Assert.Equal(order, resumed);

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -41,6 +42,8 @@ public class BrowseTests
             }
             Rail(launcher, "Loja");
             Assert.Equal(1, Ui.Field<int>(launcher, "tab"));
+            var pages = Ui.Field<Panel>(launcher, "pages");
+            Assert.Equal(pages.PointToScreen(Point.Empty), Ui.Field<ShowcasePage>(launcher, "shopShowcase").PointToScreen(Point.Empty));
             Ui.Click(Ui.Find<Button>(Ui.Field<Panel>(launcher, "storeStrip"), item => item.Text == "Início"));
             string news = null, downloads = null, settings = null;
             HubDialog("Novidades da Eltavan", "Explorar a loja", text => news = text);

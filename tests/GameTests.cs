@@ -133,8 +133,12 @@ public class GameTests
             Assert.False(File.Exists(Path.Combine(folder, "PavilhaoCarmim", "Binaries", "Win64", "PavilhaoCarmim-Win64-Shipping.exe")));
             Assert.Null(Registry.CurrentUser.OpenSubKey(GameManagement.RegistryPath));
 
-            Ui.Click(Ui.Find<NavButton>(launcher, item => item.Text == "Biblioteca"));
-            Install(launcher);
+            // The product page's own button installs when its caption offers the download.
+            var buy = Ui.Field<Button>(launcher, "storeBuy");
+            Assert.Equal("Baixar HOSPZU", buy.Text);
+            Ui.Click(buy);
+            Ui.Until(() => !Ui.Field<bool>(launcher, "busy") && Ui.Field<Button>(launcher, "game").Text == "Jogar HOSPZU", "a instalação pela página do jogo", 120);
+            Assert.NotNull(Installation.FindGameDirectory());
             Ui.Close(launcher);
             Ui.Answer("Yes");
             GameManagement.UninstallFromWindows();

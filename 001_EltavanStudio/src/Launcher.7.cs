@@ -79,7 +79,7 @@ namespace Eltavan.Studio {
             else await Run(ProductAction);
         }
         private async Task ProductAction() {
-            if (lastState == LibraryState.Available) await PlayOrInstall();
+            if (lastState == LibraryState.Available) await Play();
             else {
                 // Captured before RefreshLibrary, which can change lastState.
                 bool reopenCompletion = lastState == LibraryState.Pending;

@@ -28,6 +28,7 @@ while [ -e "/tmp/.X11-unix/X$display" ] || [ -e "/tmp/.X$display-lock" ]; do dis
 Xvfb ":$display" -screen 0 1600x1000x24 -nolisten tcp >/dev/null 2>&1 &
 pids+=($!)
 export DISPLAY=":$display"
+for _ in $(seq 100); do [ -e "/tmp/.X11-unix/X$display" ] && break; sleep 0.1; done
 
 run=$(mktemp -d)
 dotnet stubs/store/bin/Release/net10.0/EltavanStoreStandIn.dll >"$run/store.log" 2>&1 &
@@ -40,7 +41,8 @@ mkdir -p "$XDG_DATA_HOME" "$XDG_CONFIG_HOME"
 
 out="$root/tests/bin/Release/net48"
 set +e
-(cd "$out" && mono xunit.console.exe Eltavan.Studio.Tests.dll -noshadow -parallel none ${TEST_FILTER:-} -xml "$run/results.xml" 2>&1 \
+# -noappdomain: unloading the tests' domain under Mono can abort its UI thread and timers and hang the exit.
+(cd "$out" && mono xunit.console.exe Eltavan.Studio.Tests.dll -noshadow -noappdomain -parallel none ${TEST_FILTER:-} -xml "$run/results.xml" 2>&1 \
   | grep -v -e '^  at ' -e '^X11 Error' -e '^  Error: Bad' -e '^  Request: ' -e '^  Resource ID: ' -e '^  Serial: ' -e '^  Hwnd: ' -e '^  Control: ')
 set -e
 passed=0; failed=1

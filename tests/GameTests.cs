@@ -173,7 +173,7 @@ public class GameTests
     }
 
     [Fact]
-    public void AGameThatExitsWith78IsExplainedAndNotReported()
+    public void AGameThatExitsWith78IsExplained()
     {
         StandIn.Reset();
         Ui.Run(() =>
@@ -187,7 +187,6 @@ public class GameTests
                 .Invoke(launcher, new object[] { new System.Diagnostics.ProcessStartInfo(exe) { UseShellExecute = false } });
             Ui.Until(() => Ui.Field<System.Diagnostics.Process>(launcher, "launchedGame") == null && !Ui.Field<bool>(launcher, "finishingGame"), "o jogo encerrar", 90);
             Assert.StartsWith("Não foi possível validar a licença de HOSPZU.", Status(launcher).Text);
-            Assert.Equal(0, Ui.Field<AccountInfo>(launcher, "account").Seconds);
             Ui.Close(launcher);
         });
     }

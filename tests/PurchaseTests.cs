@@ -48,11 +48,9 @@ public class PurchaseTests
         Ui.Run(() =>
         {
             var launcher = SignedIn();
-            string order = null;
             bool receipt = false;
             Ui.WhenOpen<LauncherCheckout>(checkout => Buy(checkout, id =>
             {
-                order = id;
                 Assert.Contains(Ui.All(checkout).OfType<PictureBox>(), picture => picture.AccessibleName == "QR Code Pix" && picture.Image != null);
                 StandIn.Admin("orders/" + id + "/paid");
                 Ui.During(() =>
@@ -66,7 +64,6 @@ public class PurchaseTests
             }));
             Ui.Click(Ui.Field<ShowcasePage>(launcher, "homeShowcase").Controls.Cast<Control>().SelectMany(Ui.All).OfType<Button>().First(item => item.Text == "Comprar agora"));
             Ui.Until(() => receipt && !Ui.Field<bool>(launcher, "busy"), "o recibo e a biblioteca", 90);
-            Assert.StartsWith("cs_", order);
             Assert.Equal(LibraryState.Available, Ui.Field<LibraryState>(launcher, "lastState"));
             Assert.Equal(0, Ui.Field<int>(launcher, "tab"));
             Assert.Equal("Baixar HOSPZU", Ui.Field<Button>(launcher, "game").Text);

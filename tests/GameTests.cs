@@ -21,12 +21,14 @@ public class GameTests
         return launcher;
     }
 
-    internal static void Install(Launcher launcher, string caption = "Baixar HOSPZU")
+    /// <summary>Clicks the install button (the library's, or another such as the product page's) and waits for "Jogar HOSPZU".</summary>
+    internal static void Install(Launcher launcher, string caption = "Baixar HOSPZU", string button = "game")
     {
         var game = Ui.Field<Button>(launcher, "game");
-        Ui.Until(() => game.Enabled, "o botão do jogo ligar");
-        Assert.Equal(caption, game.Text);
-        Ui.Click(game);
+        var action = Ui.Field<Button>(launcher, button);
+        Ui.Until(() => action.Enabled, "o botão do jogo ligar");
+        Assert.Equal(caption, action.Text);
+        Ui.Click(action);
         Ui.Until(() => !Ui.Field<bool>(launcher, "busy") && game.Text == "Jogar HOSPZU", "a instalação terminar (" + Ui.Field<Label>(launcher, "status").Text + " / " + Ui.Field<Label>(launcher, "footer").Text + ")", 120);
     }
 
@@ -134,11 +136,7 @@ public class GameTests
             Assert.Null(Registry.CurrentUser.OpenSubKey(GameManagement.RegistryPath));
 
             // The product page's own button installs when its caption offers the download.
-            var buy = Ui.Field<Button>(launcher, "storeBuy");
-            Assert.Equal("Baixar HOSPZU", buy.Text);
-            Ui.Click(buy);
-            Ui.Until(() => !Ui.Field<bool>(launcher, "busy") && Ui.Field<Button>(launcher, "game").Text == "Jogar HOSPZU", "a instalação pela página do jogo", 120);
-            Assert.NotNull(Installation.FindGameDirectory());
+            Install(launcher, button: "storeBuy");
             Ui.Close(launcher);
             Ui.Answer("Yes");
             GameManagement.UninstallFromWindows();

@@ -17,7 +17,7 @@ fi
 if [ -z "${DISPLAY:-}" ]; then
   display=90
   while [ -e "/tmp/.X11-unix/X$display" ] || [ -e "/tmp/.X$display-lock" ]; do display=$((display + 1)); done
-  Xvfb ":$display" -screen 0 1600x1000x24 -nolisten tcp >/dev/null 2>&1 &
+  Xvfb ":$display" -screen 0 1600x1000x24 -nolisten tcp -noreset >/dev/null 2>&1 &
   export DISPLAY=":$display"
   echo "Xvfb em DISPLAY=$DISPLAY"
 fi

@@ -30,7 +30,6 @@ while [ -e "/tmp/.X11-unix/X$display" ] || [ -e "/tmp/.X$display-lock" ]; do dis
 Xvfb ":$display" -screen 0 1600x1000x24 -nolisten tcp -noreset >/dev/null 2>&1 &
 pids+=($!)
 export DISPLAY=":$display"
-for _ in $(seq 100); do [ -e "/tmp/.X11-unix/X$display" ] && break; sleep 0.1; done
 
 run=$(mktemp -d)
 dotnet stubs/store/bin/Release/net10.0/EltavanStoreStandIn.dll >"$run/store.log" 2>&1 &

@@ -48,7 +48,7 @@ public class PurchaseTests
         Ui.Run(() =>
         {
             var launcher = SignedIn();
-            bool receipt = false;
+            bool receipt = false, enterOnLink = false;
             Ui.WhenOpen<LauncherCheckout>(checkout => Buy(checkout, id =>
             {
                 Assert.Contains(Ui.All(checkout).OfType<PictureBox>(), picture => picture.AccessibleName == "QR Code Pix" && picture.Image != null);
@@ -57,6 +57,11 @@ public class PurchaseTests
                 {
                     var library = Shown(checkout, "Ir para a minha biblioteca");
                     if (library == null) return false;
+                    // Enter on a focused footer link is the link's, not the accept button's.
+                    var link = Ui.Find<Control>(checkout, item => item.Text == "Suporte");
+                    link.Focus();
+                    var enter = Message.Create(link.Handle, 0x100, (IntPtr)Keys.Return, IntPtr.Zero);
+                    enterOnLink = link.PreProcessControlMessage(ref enter) != PreProcessControlState.MessageProcessed && !Ui.Field<bool>(checkout, "openLibrary");
                     receipt = true;
                     library.PerformClick();
                     return true;
@@ -64,6 +69,7 @@ public class PurchaseTests
             }));
             Ui.Click(Ui.Field<ShowcasePage>(launcher, "homeShowcase").Controls.Cast<Control>().SelectMany(Ui.All).OfType<Button>().First(item => item.Text == "Comprar agora"));
             Ui.Until(() => receipt && !Ui.Field<bool>(launcher, "busy"), "o recibo e a biblioteca", 90);
+            Assert.True(enterOnLink);
             Assert.Equal(LibraryState.Available, Ui.Field<LibraryState>(launcher, "lastState"));
             Assert.Equal(0, Ui.Field<int>(launcher, "tab"));
             Assert.Equal("Baixar HOSPZU", Ui.Field<Button>(launcher, "game").Text);

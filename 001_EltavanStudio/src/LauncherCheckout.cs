@@ -1189,6 +1189,12 @@ namespace Eltavan.Studio {
 				Open(target);
 			}
 
+			// Enter is an input key here, so a focused link gets it instead of the dialog's
+			// accept button.
+			protected override bool IsInputKey(Keys keyData) {
+				return keyData == Keys.Return || base.IsInputKey(keyData);
+			}
+
 			protected override void OnKeyDown(KeyEventArgs e) {
 				base.OnKeyDown(e);
 				if (e.KeyCode == Keys.Return || e.KeyCode == Keys.Space) {

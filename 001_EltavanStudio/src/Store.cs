@@ -123,7 +123,9 @@ namespace Eltavan.Studio
                             var buffer = new char[2049]; var length = reader.ReadBlock(buffer, 0, buffer.Length);
                             if (length < buffer.Length)
                             {
-                                var body = new JavaScriptSerializer().DeserializeObject(new string(buffer, 0, length)) as Dictionary<string, object>;
+                                // A body that is not JSON, such as a proxy's error page, reads as no body.
+                                Dictionary<string, object> body = null;
+                                try { body = new JavaScriptSerializer().DeserializeObject(new string(buffer, 0, length)) as Dictionary<string, object>; } catch (ArgumentException) { }
                                 code = body == null ? null : Text(body, "error");
                                 var server = body == null ? null : Text(body, "message");
                                 // A server message is used only when it is not blank and has at

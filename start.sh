@@ -3,9 +3,9 @@
 # (unless one answers already) and then RaldeTix.exe under Mono, on $DISPLAY or on an Xvfb display of its own.
 set -euo pipefail
 cd "$(dirname "$0")"
-exe=001_EltavanStudio/bin/Release/net48/RaldeTix.exe
+exe=EltavanStudio/bin/Release/net48/RaldeTix.exe
 store=stubs/store/bin/Release/net10.0/EltavanStoreStandIn.dll
-[ -f "$exe" ] || dotnet build 001_EltavanStudio/EltavanStudio.csproj -c Release -nologo -v q
+[ -f "$exe" ] || dotnet build EltavanStudio/EltavanStudio.csproj -c Release -nologo -v q
 [ -f stubs/game/bin/Release/net48/PavilhaoCarmim-Win64-Shipping.exe ] || dotnet build stubs/game/Game.csproj -c Release -nologo -v q
 [ -f "$store" ] || dotnet build stubs/store/Store.csproj -c Release -nologo -v q
 stubs/setup.sh

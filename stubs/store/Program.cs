@@ -21,7 +21,7 @@ var dataFolder = Setting("ELTAVAN_STORE_DATA", Path.Combine(project, "stubs", "s
 var pki = Setting("ELTAVAN_STORE_PKI", "/var/lib/eltavan-stub");
 var state = new StoreState(
     dataFolder,
-    Setting("ELTAVAN_STORE_LAUNCHER", Path.Combine(project, "001_EltavanStudio", "bin", "Release", "net48", "RaldeTix.exe")),
+    Setting("ELTAVAN_STORE_LAUNCHER", Path.Combine(project, "EltavanStudio", "bin", "Release", "net48", "RaldeTix.exe")),
     Setting("ELTAVAN_STORE_GAME", Path.Combine(project, "stubs", "game", "bin", "Release", "net48", "PavilhaoCarmim-Win64-Shipping.exe")));
 
 var builder = WebApplication.CreateSlimBuilder(args);

@@ -9,24 +9,24 @@ namespace Eltavan.Studio {
     internal sealed partial class Launcher : Form {
         private enum LocalGameState { Absent, Previous, Current, Unavailable }
 
-        private sealed partial class bx {
+        private sealed partial class ExpansionInstall {
             private void ReportProgress(int percentage) {
-                sl.footer.Text = "Baixando expansão · " + percentage + "%";
+                launcher.footer.Text = "Baixando expansão · " + percentage + "%";
             }
 
             private async Task InstallExpansion() {
                 // Refreshes first so the ownership check uses current account data; it returns
                 // silently if signed out or not owned.
-                await sl.RefreshLibrary();
-                if (sl.account == null || !sl.account.OwnedExpansions.Contains(product)) return;
-                Release selected = await Task.Run(() => sl.store.Manifest(product));
+                await launcher.RefreshLibrary();
+                if (launcher.account == null || !launcher.account.OwnedExpansions.Contains(product)) return;
+                Release selected = await Task.Run(() => launcher.store.Manifest(product));
                 // Created on the UI thread, so ReportProgress runs there even though Install runs
                 // on a worker.
                 Progress<int> update = new Progress<int>(ReportProgress);
                 // Reports only when the whole percentage changes, so the footer is not flooded
                 // with identical updates.
                 int previous = -1;
-                await Task.Run(() => Installation.Install(sl.store, selected, bytes => {
+                await Task.Run(() => Installation.Install(launcher.store, selected, bytes => {
                     // Multiplying by 100L keeps the arithmetic in long, so large byte counts don't
                     // overflow; 50,000,000 of 200,000,000 bytes gives 25.
                     int percentage = (int)(bytes * 100L / selected.Size);
@@ -35,25 +35,25 @@ namespace Eltavan.Studio {
                         ((IProgress<int>)update).Report(percentage);
                     }
                 }, () => { }));
-                sl.footer.Text = (product == "o-vigia" ? "O Vigia" : "Vilarém") + " instalado.";
+                launcher.footer.Text = (product == "o-vigia" ? "O Vigia" : "Vilarém") + " instalado.";
             }
 
-            internal async void InstallButton_Click(object sender, EventArgs e) { await sl.Run(InstallExpansion); }
+            internal async void InstallButton_Click(object sender, EventArgs e) { await launcher.Run(InstallExpansion); }
         }
 
-        private sealed partial class bx {
-            private readonly Launcher sl;
+        private sealed partial class ExpansionInstall {
+            private readonly Launcher launcher;
             private readonly string product;
 
-            internal bx(Launcher launcher, string expansion) {
-                sl = launcher;
+            internal ExpansionInstall(Launcher launcher, string expansion) {
+                this.launcher = launcher;
                 product = expansion;
             }
         }
 
-        private void OpenProduct(string product) { new bx(this, product).InstallButton_Click(this, EventArgs.Empty); }
+        private void DownloadExpansion(string product) { new ExpansionInstall(this, product).InstallButton_Click(this, EventArgs.Empty); }
 
-        private async void CheckoutButton_Click(object sender, EventArgs e) { await RequestRefund(); }
+        private async void RefundAction_Click(object sender, EventArgs e) { await RequestRefund(); }
 
         private async Task RequestRefund() {
             StoreOrder order = SelectedOrder();

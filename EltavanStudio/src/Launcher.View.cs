@@ -104,7 +104,7 @@ internal sealed partial class Launcher : Form {
      Add(library,ownedDlcTitle,ownedDlc[0],ownedDlc[1]);
      // The id is copied into a per-iteration local because a for-loop variable is shared, and
      // every handler would otherwise see its final value.
-     for(int i=0;i<2;i++){string product=dlcIds[i];ownedDlc[i].Click+=delegate{OpenProduct(product);};}
+     for(int i=0;i<2;i++){string product=dlcIds[i];ownedDlc[i].Click+=delegate{DownloadExpansion(product);};}
      Add(blank, emptyIcon, emptyTitle, emptyText, explore);
      Add(achievements, achIcon, achTitle);
      history.View = View.Details; history.FullRowSelect = true; history.MultiSelect = false;
@@ -141,7 +141,7 @@ internal sealed partial class Launcher : Form {
      history.VisibleChanged += delegate{if(history.Visible&&history.Items.Count>0&&history.SelectedItems.Count==0)history.Items[0].Selected=true;};
      refundAction.AccessibleName="Solicitar reembolso";
      refundAction.Visible=false;refundState.Visible=refundNote.Visible=false;
-     refundAction.Click += CheckoutButton_Click;
+     refundAction.Click += RefundAction_Click;
      Add(ordersPage, history, refundState, refundNote, refundAction, historyIds, noOrders, storeLink);
      storeLink.Click += delegate { Navigate(1); };
      BuildProductPage();

@@ -71,7 +71,7 @@ namespace Eltavan.Studio
             loginMessage.Text = "";
             signingIn = false;
             Navigate(afterSignIn);
-            afterSignIn = 5;
+            afterSignIn = HomePage;
             if (!playPending) await RefreshLibrary();
         }
         async Task SignOutCore()
@@ -84,8 +84,8 @@ namespace Eltavan.Studio
             {
                 ClearAccount();
                 signingIn = false;
-                afterSignIn = 5;
-                Navigate(5);
+                afterSignIn = HomePage;
+                Navigate(HomePage);
                 Notice("Você saiu da conta.");
             }
             await ReadCatalog("");

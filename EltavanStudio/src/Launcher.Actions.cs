@@ -73,7 +73,7 @@ namespace Eltavan.Studio {
 
         private async void PlayFilmButton_Click(object sender, EventArgs e) { await PlayFilm(); }
         private async void PlayOrInstallButton_Click(object sender, EventArgs e) {
-            if (store.Token.Length == 0) RequestSignIn(4);
+            if (store.Token.Length == 0) RequestSignIn(ProductPage);
             else if (verificationFailure.Length > 0) OpenFromGame();
             else if (SupportOnly()) OpenSite("suporte/");
             else await Run(ProductAction);

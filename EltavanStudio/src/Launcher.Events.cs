@@ -140,7 +140,7 @@ namespace Eltavan.Studio
             readyForRequests = true;
             if (playPending && store.Token.Length == 0)
             {
-                RequestSignIn(4);
+                RequestSignIn(ProductPage);
                 Notice("Entre na sua conta para iniciar HOSPZU.");
             }
 
@@ -165,7 +165,7 @@ namespace Eltavan.Studio
             {
                 if (!Installation.PreviousVersionInstalled())
                 {
-                    Navigate(4);
+                    Navigate(ProductPage);
                     return;
                 }
 

@@ -107,11 +107,11 @@ internal sealed partial class Launcher : Form
         if (release == null || localGame == LocalGameState.Unavailable) { ExplainPlayBlock(); return; }
         // If verification changed the chosen release, the player sees the details page instead of
         // starting a different build.
-        if (chosen == null || release.Key != chosen.Key) { Navigate(4); return; }
+        if (chosen == null || release.Key != chosen.Key) { Navigate(ProductPage); return; }
         Release selected = release;
         if (ReadyToPlay(selected)) { await LaunchInstalled(selected); return; }
         // A button that offered play never turns into a silent download.
-        if (!install) { Navigate(4); return; }
+        if (!install) { Navigate(ProductPage); return; }
         Navigate(0);
         await InstallAndConfirm(selected);
     }
@@ -183,7 +183,7 @@ internal sealed partial class Launcher : Form
         await RefreshLibrary();
         if (release == null) { ExplainPlayBlock(); return false; }
         if (release.Key == selected.Key && Installation.Installed(release)) return true;
-        Navigate(4); Notice("A instalação de HOSPZU precisa ser atualizada. Confira a versão disponível.");
+        Navigate(ProductPage); Notice("A instalação de HOSPZU precisa ser atualizada. Confira a versão disponível.");
         return false;
     }
     private async Task InstallSelected(Release selected)
@@ -214,17 +214,17 @@ internal sealed partial class Launcher : Form
     {
         switch (action)
         {
-            case "film": Navigate(4); await PlayFilm(); break;
+            case "film": Navigate(ProductPage); await PlayFilm(); break;
             case "privacy": OpenSite("privacidade/#aviso-medicao"); break;
-            case "details": Navigate(4); break;
+            case "details": Navigate(ProductPage); break;
             case "store": Navigate(1); break;
             case "library": OpenRoute(0); break;
             case "orders": OpenRoute(2); break;
             case "primary":
                 if (busy) return;
-                if (store.Token.Length == 0) { if (catalog != null && catalog.OnSale) RequestSignIn(4); else Navigate(4); return; }
-                if (account == null || (CanPurchase(lastState) && (catalog == null || !catalog.OnSale)) || (!CanPurchase(lastState) && lastState != LibraryState.Available && lastState != LibraryState.Pending)) { Navigate(4); return; }
-                if (lastState != LibraryState.Available) Navigate(4);
+                if (store.Token.Length == 0) { if (catalog != null && catalog.OnSale) RequestSignIn(ProductPage); else Navigate(ProductPage); return; }
+                if (account == null || (CanPurchase(lastState) && (catalog == null || !catalog.OnSale)) || (!CanPurchase(lastState) && lastState != LibraryState.Available && lastState != LibraryState.Pending)) { Navigate(ProductPage); return; }
+                if (lastState != LibraryState.Available) Navigate(ProductPage);
                 await Run(ProductAction);
                 break;
             default: OpenHubItem(action); break;

@@ -136,7 +136,7 @@ namespace Eltavan.Studio
             }
             Add(productInfo, new Control[] { detailCategory, detailTitle, description, blockReason, detailPrice, storeBuy });
             cover.Controls.Add(manageInstall);
-            manageInstall.Click += delegate { Navigate(4); };
+            manageInstall.Click += delegate { Navigate(ProductPage); };
             for (int index = 0; index < pictures.Length; index++)
             {
                 // Copied per iteration because every closure in a for loop shares the one loop
@@ -402,7 +402,7 @@ namespace Eltavan.Studio
             else storeBuy.Text = "Indisponível";
             UpdateProductControls();
             // The page is re-laid out only while tab 4 is shown.
-            if (tab == 4) LayoutView();
+            if (tab == ProductPage) LayoutView();
         }
         void UpdateProductControls()
         {

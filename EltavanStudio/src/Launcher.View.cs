@@ -15,7 +15,7 @@ internal sealed partial class Launcher : Form {
     item.Click+=delegate{OpenRoute(route);};storeStrip.Controls.Add(item);storeNavigation[i]=item;}Add(loginRoot,backFromLogin);backFromLogin.BringToFront();
     // Going back drops any pending sign-in or play request and clears the password, so an
     // abandoned sign-in can't resume later.
-    backFromLogin.Click+=delegate{signingIn=false;playPending=false;afterSignIn=5;password.Clear();loginMessage.Text="";Navigate(5);};BuildHubHeader();}
+    backFromLogin.Click+=delegate{signingIn=false;playPending=false;afterSignIn=HomePage;password.Clear();loginMessage.Text="";Navigate(HomePage);};BuildHubHeader();}
   /// <summary>
   /// Negative routes open hub items: -1 news, -2 downloads, anything lower settings. Library,
   /// orders and achievements need a token; the destination is kept so sign-in can continue there.
@@ -149,17 +149,17 @@ internal sealed partial class Launcher : Form {
      progress.Visible = false; progress.AccessibleName = "Progresso do download";
      title.AccessibleName = "Seção"; user.AutoEllipsis = true;
      Resize += delegate { LayoutView(); };
-     constructed = true; Navigate(5);
+     constructed = true; Navigate(HomePage);
   }
 
   private void Navigate(int page) {
     // Route 4, the product page, keeps the shop entry highlighted in the rail. Leaving it stops
     // any playing film.
-    if(page!=4&&filmPlayer!=null)StopFilm();tab = page;title.Text=page==5?"Início":(page==4?"Detalhes do jogo":tabs[page]);int visibleRoute=page==4?1:page;
+    if(page!=ProductPage&&filmPlayer!=null)StopFilm();tab = page;title.Text=page==HomePage?"Início":(page==ProductPage?"Detalhes do jogo":tabs[page]);int visibleRoute=page==ProductPage?1:page;
      for(int index=0;index<navigation.Length;index++){navigation[index].Selected=navRoutes[index]==visibleRoute;navigation[index].Invalidate();}library.Visible = page == 0;shopShowcase.Visible=page==1;
-     homeShowcase.Visible=page==5;
-     ordersPage.Visible = page == 2; achievements.Visible = page == 3; productPage.Visible=page==4;
-    if(page==4){LoadGallery();RenderProductPage();}
+     homeShowcase.Visible=page==HomePage;
+     ordersPage.Visible = page == 2; achievements.Visible = page == 3; productPage.Visible=page==ProductPage;
+    if(page==ProductPage){LoadGallery();RenderProductPage();}
     pages.AutoScrollPosition = Point.Empty; LayoutView(); UpdateControls();
   }
 
@@ -178,7 +178,7 @@ internal sealed partial class Launcher : Form {
      At(passLabel,cardLeft,cardTop+250,cardWidth,24);At(passBox,cardLeft,cardTop+276,cardWidth,42);At(password,11,9,cardWidth-22,26);
      At(remember,cardLeft,cardTop+329,cardWidth,26);At(enter,cardLeft,cardTop+371,cardWidth,RefundRowMinimum);At(website,cardLeft,cardTop+425,cardWidth,40);
      At(loginMessage,cardLeft,cardTop+470,cardWidth,RefundRowMinimum);At(backFromLogin,16,14,151,33);
-      bool storeRoute=tab==1;bool store=storeRoute||tab==5;
+      bool storeRoute=tab==1;bool store=storeRoute||tab==HomePage;
       // The shop route hides the rail by giving it zero width.
       int railWidth=storeRoute?0:(width<990?154:Math.Min(238,width/6));
      int contentWidth=width-railWidth;int pad=contentWidth<710?12:18;int inner=contentWidth-pad*2;
@@ -199,21 +199,21 @@ internal sealed partial class Launcher : Form {
      // ContentHeight takes and returns pixels, so the width is scaled up and the result scaled
      // back to logical units.
      if(store) libTableHeight=Math.Max(pageHeight,(int)Math.Ceiling(showcase.ContentHeight(S(innerWidth))/scale));
-     if(tab==4) libTableHeight=Math.Max(pageHeight,LayoutProductPage(innerWidth-18));
+     if(tab==ProductPage) libTableHeight=Math.Max(pageHeight,LayoutProductPage(innerWidth-18));
      // Content taller than the page brings in a vertical scrollbar. The width shrinks by that bar
      // and the showcase is measured again, since narrower text can wrap taller.
      if(libTableHeight>pageHeight) {
        innerWidth-=(int)Math.Ceiling(SystemInformation.VerticalScrollBarWidth/scale);
        if(store)libTableHeight=Math.Max(pageHeight,(int)Math.Ceiling(showcase.ContentHeight(S(innerWidth))/scale));
      }
-     Control pageRoot = !store ? (tab==4?productPage:(tab==0?library:(tab==2?ordersPage:(Control)achievements))) : showcase;
+     Control pageRoot = !store ? (tab==ProductPage?productPage:(tab==0?library:(tab==2?ordersPage:(Control)achievements))) : showcase;
      pages.AutoScrollMinSize = new Size(0, S(libTableHeight)); Point pos = pages.AutoScrollPosition;
      // The page root is placed at the current scroll position, which is negative when scrolled, so
      // relayout keeps the user's offset.
      pageRoot.SetBounds(pos.X, pos.Y, S(innerWidth), S(libTableHeight));
      // The first pass measured the product page 18 units narrower; this lays it out at the final
      // width.
-     if(tab==4)LayoutProductPage(innerWidth);
+     if(tab==ProductPage)LayoutProductPage(innerWidth);
      int coverTextX=innerWidth<700?22:33;At(cover,0,0,innerWidth,coverHeight);At(libKicker,coverTextX,18,innerWidth/2,21);At(gameName,coverTextX-3,RefundRowMinimum,innerWidth/2+20,80);
      At(gameGenre,coverTextX,126,innerWidth/2,25);At(game,coverTextX,coverHeight-82,182,40);
      At(manageInstall,coverTextX+194,coverHeight-82,179,40);

@@ -324,7 +324,7 @@ internal sealed partial class Launcher : Form {
 
     private void OpenHubItem(string action) {
         // "product" skips the dialog. Unknown actions return without showing one.
-        if (action == "product") { Navigate(4); return; }
+        if (action == "product") { Navigate(ProductPage); return; }
         string title, kind, body, image, button;
         switch (action) {
             case "vigia": case "o-vigia":
@@ -408,6 +408,6 @@ internal sealed partial class Launcher : Form {
         if (action == "settings") HubShowAccount();
         else if (action == "news") Navigate(1);
         else if (action == "downloads") OpenRoute(0);
-        else Navigate(4);
+        else Navigate(ProductPage);
     }
 }

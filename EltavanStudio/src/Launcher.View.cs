@@ -176,8 +176,8 @@ internal sealed partial class Launcher : Form {
      At(loginBrand,cardLeft,cardTop,185,56);At(loginTitle,cardLeft,cardTop+78,cardWidth,47);At(loginLead,cardLeft,cardTop+126,cardWidth,27);
      At(mailLabel,cardLeft,cardTop+172,cardWidth,24);At(emailBox,cardLeft,cardTop+198,cardWidth,42);At(email,11,9,cardWidth-22,26);
      At(passLabel,cardLeft,cardTop+250,cardWidth,24);At(passBox,cardLeft,cardTop+276,cardWidth,42);At(password,11,9,cardWidth-22,26);
-     At(remember,cardLeft,cardTop+329,cardWidth,26);At(enter,cardLeft,cardTop+371,cardWidth,RefundRowMinimum);At(website,cardLeft,cardTop+425,cardWidth,40);
-     At(loginMessage,cardLeft,cardTop+470,cardWidth,RefundRowMinimum);At(backFromLogin,16,14,151,33);
+     At(remember,cardLeft,cardTop+329,cardWidth,26);At(enter,cardLeft,cardTop+371,cardWidth,44);At(website,cardLeft,cardTop+425,cardWidth,40);
+     At(loginMessage,cardLeft,cardTop+470,cardWidth,44);At(backFromLogin,16,14,151,33);
       bool storeRoute=tab==1;bool store=storeRoute||tab==HomePage;
       // The shop route hides the rail by giving it zero width.
       int railWidth=storeRoute?0:(width<990?154:Math.Min(238,width/6));
@@ -214,7 +214,7 @@ internal sealed partial class Launcher : Form {
      // The first pass measured the product page 18 units narrower; this lays it out at the final
      // width.
      if(tab==ProductPage)LayoutProductPage(innerWidth);
-     int coverTextX=innerWidth<700?22:33;At(cover,0,0,innerWidth,coverHeight);At(libKicker,coverTextX,18,innerWidth/2,21);At(gameName,coverTextX-3,RefundRowMinimum,innerWidth/2+20,80);
+     int coverTextX=innerWidth<700?22:33;At(cover,0,0,innerWidth,coverHeight);At(libKicker,coverTextX,18,innerWidth/2,21);At(gameName,coverTextX-3,44,innerWidth/2+20,80);
      At(gameGenre,coverTextX,126,innerWidth/2,25);At(game,coverTextX,coverHeight-82,182,40);
      At(manageInstall,coverTextX+194,coverHeight-82,179,40);
      At(status,coverTextX,coverHeight-39,innerWidth-coverTextX*2,31);At(progress,coverTextX,coverHeight-8,innerWidth-2*coverTextX,6);At(activityName,0,coverHeight+20,innerWidth,34);At(metrics,0,coverHeight+66,innerWidth,98);
@@ -223,8 +223,8 @@ internal sealed partial class Launcher : Form {
      At(platformLabel,metricWidth*2+18,12,metricWidth-8,24);At(platformValue,metricWidth*2+18,43,metricWidth-8,37);
      At(blank,0,0,innerWidth,pageHeight);At(ownedDlcTitle,0,ownedDlcTop,innerWidth,39);
      int dlcLeft=0;for(int i=0;i<2;i++){if(withOwnedDlc&&account.OwnedExpansions.Contains(dlcIds[i])){At(ownedDlc[i],dlcLeft,ownedDlcTop+46,180,40);dlcLeft+=194;}}
-     int emptyTop=Math.Max(32,(pageHeight-188)/2);At(emptyIcon,22,emptyTop,innerWidth-RefundRowMinimum,46);At(emptyTitle,22,emptyTop+54,innerWidth-RefundRowMinimum,42);At(emptyText,22,emptyTop+104,innerWidth-RefundRowMinimum,30);
-     At(explore,22,emptyTop+151,158,40);At(achIcon,22,emptyTop,innerWidth-RefundRowMinimum,55);At(achTitle,22,emptyTop+66,innerWidth-RefundRowMinimum,47);
+     int emptyTop=Math.Max(32,(pageHeight-188)/2);At(emptyIcon,22,emptyTop,innerWidth-44,46);At(emptyTitle,22,emptyTop+54,innerWidth-44,42);At(emptyText,22,emptyTop+104,innerWidth-44,30);
+     At(explore,22,emptyTop+151,158,40);At(achIcon,22,emptyTop,innerWidth-44,55);At(achTitle,22,emptyTop+66,innerWidth-44,47);
      At(noOrders,12,15,innerWidth-24,40);At(storeLink,12,62,155,39);ordersArea=new Size(innerWidth,pageHeight);LayoutOrders();
     At(historyIds,0,pageHeight-90,innerWidth,84);
     // The scrollbar width is subtracted so the columns never force horizontal scrolling. At 1000

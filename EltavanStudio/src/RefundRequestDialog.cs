@@ -502,7 +502,7 @@ namespace Eltavan.Studio
                 int index;
                 int product = Math.Min(100, reasonsWidth / 4);
                 int summaryNameLeft = 12 + product + 16;
-                int summaryNameWidth = Math.Max(MinimumDetails, reasonsWidth - summaryNameLeft - 16);
+                int summaryNameWidth = Math.Max(10, reasonsWidth - summaryNameLeft - 16);
                 int priceWidth = Math.Min(140, summaryNameWidth / 2);
                 int pageHeight;
 

@@ -76,8 +76,8 @@ internal sealed partial class Launcher : Form {
         Application.SetCompatibleTextRenderingDefault(false);
         // Exactly one recognised argument is accepted. Uninstall runs without a window, and any
         // other argument list exits silently.
-        if (args.Length == 1 && args[0] == "--uninstall-hospzu") { GameManagement.UninstallFromWindows(); return; }
-        var fromGame = args.Length == 1 && args[0] == "--play-hospzu";
+        if (args.Length == 1 && args[0] == GameManagement.UninstallArgument) { GameManagement.UninstallFromWindows(); return; }
+        var fromGame = args.Length == 1 && args[0] == GameManagement.PlayArgument;
         if (args.Length != 0 && !fromGame) return;
         try {
             if (!LauncherActivation.Prepare(fromGame)) return;

@@ -678,7 +678,7 @@ namespace Eltavan.Studio {
 						// reaches solid ground at the bottom edge. For a 480 px non-hero band it
 						// starts at row 105.
 						int lower = (int)(height * (hero ? 0.28 : 0.22));
-						using (LinearGradientBrush ground = new LinearGradientBrush(new Rectangle(0, lower - 1, width, height - lower + 2), Color.FromArgb(0, Ground), Ground, (float)90)) {
+						using (LinearGradientBrush ground = new LinearGradientBrush(new Rectangle(0, lower - 1, width, height - lower + 2), Color.FromArgb(0, Ground), Ground, 90)) {
 							g.FillRectangle(ground, new Rectangle(0, lower, width, height - lower));
 						}
 					}
@@ -2560,7 +2560,7 @@ namespace Eltavan.Studio {
 		/// values beyond what DateTime can hold give null, so AddSeconds never throws.
 		/// </summary>
 		private static DateTime? Brasilia(long seconds) {
-			return seconds > 0 && seconds <= 253402300799 ? (DateTime?)Epoch.AddSeconds(seconds).AddHours(-3) : null;
+			return seconds > 0 && seconds <= 253402300799 ? Epoch.AddSeconds(seconds).AddHours(-3) : null;
 		}
 
 		/// <summary>

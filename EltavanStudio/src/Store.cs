@@ -244,7 +244,7 @@ namespace Eltavan.Studio
             var cents = Number(row, field, -1);
             // -1 marks a missing field, so 0 still gives "R$ 0,00". Example: 123456 cents gives
             // "R$ 1.234,56".
-            return cents >= 0 && Text(row, "currency") == "BRL" ? "R$ " + ((decimal)cents / 100m).ToString("N2", CultureInfo.GetCultureInfo("pt-BR")) : "";
+            return cents >= 0 && Text(row, "currency") == "BRL" ? "R$ " + (cents / 100m).ToString("N2", CultureInfo.GetCultureInfo("pt-BR")) : "";
         }
 
         internal LibraryState Library()

@@ -194,17 +194,17 @@ namespace Eltavan.Studio {
 					if (SaveShortcut(shell, candidate)) {
 						// The record is written through a temporary file so it is never left
 						// partly written.
-						string t = provisioned + "." + Guid.NewGuid().ToString("N") + ".tmp";
+						string temp = provisioned + "." + Guid.NewGuid().ToString("N") + ".tmp";
 						try {
-							File.WriteAllText(t, Path.GetFileName(candidate));
+							File.WriteAllText(temp, Path.GetFileName(candidate));
 							if (File.Exists(provisioned)) {
-								File.Replace(t, provisioned, null);
+								File.Replace(temp, provisioned, null);
 							} else {
-								File.Move(t, provisioned);
+								File.Move(temp, provisioned);
 							}
 						} finally {
-							if (File.Exists(t)) {
-								File.Delete(t);
+							if (File.Exists(temp)) {
+								File.Delete(temp);
 							}
 						}
 						bool ownedPreferred;

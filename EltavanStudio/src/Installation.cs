@@ -256,7 +256,7 @@ static class Installation
         CheckPath(previous);
         List<string> saves = new List<string>();
         CollectGameFiles(previous, new List<string>(), new List<string>(), saves, false);
-        bool copied = false;
+        bool skipped = false;
         foreach (string path in saves)
         {
             string relative = path.Substring(previous.Length + 1);
@@ -264,14 +264,14 @@ static class Installation
             {
                 // The flag is set when a save-like file is not carried into the new stage. The
                 // caller then keeps the old folder instead of deleting it.
-                copied = true;
+                skipped = true;
                 continue;
             }
             string target = Path.Combine(stage, relative);
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             File.Copy(path, target, false);
         }
-        return copied;
+        return skipped;
     }
 
     internal static void RemoveGameFiles()
@@ -577,10 +577,10 @@ static class Installation
             // The marker is written into the stage before the move, so the final folder appears
             // already marked.
             File.WriteAllText(Path.Combine(stage, Marker), release.Sha, Utf8);
-            bool copiedPlayerData = false;
+            bool playerDataSkipped = false;
             if (Directory.Exists(final))
             {
-                copiedPlayerData = KeepLocalSaves(final, stage, release);
+                playerDataSkipped = KeepLocalSaves(final, stage, release);
                 Directory.Move(final, previous);
             }
             try
@@ -599,7 +599,7 @@ static class Installation
             }
             // An old user save or log is evidence of possible gameplay use and
             // cannot be removed behind its back automatically.
-            if (Directory.Exists(previous) && !copiedPlayerData)
+            if (Directory.Exists(previous) && !playerDataSkipped)
             {
                 // Failures here are ignored. A leftover previous folder is handled by the recovery
                 // step on the next install.

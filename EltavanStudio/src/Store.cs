@@ -105,7 +105,7 @@ namespace Eltavan.Studio
                     if (response == null) throw new StoreError(0, "Não foi possível conectar à Eltavan Studio. Confira a conexão e tente novamente.");
                     var status = (int)response.StatusCode;
                     var message = status == 401 ? "Entre novamente com o e-mail e a senha da loja." : status == 403 ? "Esta conta não tem acesso ativo ao HOSPZU." : status == 429 ? "Muitas tentativas. Aguarde um pouco antes de tentar novamente." : status == 404 || status == 409 ? "O download ainda não está disponível para esta conta." : "A loja está temporariamente indisponível. Tente novamente em instantes.";
-                    var code = (string)null;
+                    string code = null;
                     // On the refund, support, checkout and registration routes, 400 and 409 bodies are structured
                     // errors — show the server's own message. 404 bodies are read on the refund and support routes
                     // alone. Responses are bounded; every field falls back to the generic message.

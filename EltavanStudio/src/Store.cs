@@ -202,12 +202,12 @@ namespace Eltavan.Studio
         internal CatalogInfo Catalog()
         {
             var data = Json("catalog", null);
-            object hObj, rows;
-            if (!data.TryGetValue("hospzu", out hObj) || !(hObj is Dictionary<string, object>) || !((Dictionary<string, object>)hObj).TryGetValue("dlc", out rows) || !(rows is object[]))
+            object hospzuObject, rows;
+            if (!data.TryGetValue("hospzu", out hospzuObject) || !(hospzuObject is Dictionary<string, object>) || !((Dictionary<string, object>)hospzuObject).TryGetValue("dlc", out rows) || !(rows is object[]))
                 throw new InvalidDataException("O catálogo de expansões está indisponível.");
             var identifiers = new HashSet<string>(StringComparer.Ordinal);
             var info = new CatalogInfo();
-            var catalog = (Dictionary<string, object>)hObj;
+            var catalog = (Dictionary<string, object>)hospzuObject;
             info.OnSale = Flag(catalog, "on_sale");
             object gate;
             // Only an explicit boolean clears the default of true.

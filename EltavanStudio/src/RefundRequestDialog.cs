@@ -561,28 +561,28 @@ namespace Eltavan.Studio
                 int detailsBase = sideBySide ? margin + reasonsWidth + gap : margin;
                 // Side by side, the details column starts level with the summary; stacked, it
                 // follows the reasons after a 28-unit gap.
-                int top2 = sideBySide ? top : reasonsBottom + 28;
+                int detailsTop = sideBySide ? top : reasonsBottom + 28;
                 int policyWidth = detailsWidth - 78;
                 int rightsTitleHeight = Tall(rightsTitle, policyWidth);
                 int rightsTextHeight = Tall(rightsText, policyWidth);
                 int rightsHeight = 14 + rightsTitleHeight + 2 + rightsTextHeight + 2 + 24 + 12;
 
-                Place(rights, detailsBase, top2, detailsWidth, rightsHeight);
+                Place(rights, detailsBase, detailsTop, detailsWidth, rightsHeight);
                 Place(rightsIcon, 18, 16, 30, 30);
                 Place(rightsTitle, 62, 14, detailsWidth - 78, rightsTitleHeight);
                 Place(rightsText, 62, 14 + rightsTitleHeight + 2, detailsWidth - 78, rightsTextHeight);
                 Place(policy, 62, 14 + rightsTitleHeight + 2 + rightsTextHeight + 2, detailsWidth - 78, 24);
 
-                top2 += rightsHeight + 24;
+                detailsTop += rightsHeight + 24;
 
-                Place(detailIcon, detailsBase, top2 + 3, 24, 24);
-                Place(detailTitle, detailsBase + 34, top2 - 1, detailsWidth - 34, 30);
+                Place(detailIcon, detailsBase, detailsTop + 3, 24, 24);
+                Place(detailTitle, detailsBase + 34, detailsTop - 1, detailsWidth - 34, 30);
 
-                top2 += 36;
+                detailsTop += 36;
 
                 int hintHeight = Tall(hint, detailsWidth);
-                Place(hint, detailsBase, top2, detailsWidth, hintHeight);
-                top2 += hintHeight + 8;
+                Place(hint, detailsBase, detailsTop, detailsWidth, hintHeight);
+                detailsTop += hintHeight + 8;
 
                 int inputWidth = detailsWidth;
                 int infoTextHeight = Tall(infoText, detailsWidth - 78);
@@ -597,26 +597,26 @@ namespace Eltavan.Studio
                 // Side by side, the text box grows until the details column ends where the reasons
                 // end, never below 112. Stacked, it is a fixed 160.
                 int bodyHeight = sideBySide
-                    ? Math.Max(112, reasonsBottom - top2 - detailsHeight)
+                    ? Math.Max(112, reasonsBottom - detailsTop - detailsHeight)
                     : 160;
 
-                Place(detailsBox, detailsBase, top2, detailsWidth, bodyHeight);
+                Place(detailsBox, detailsBase, detailsTop, detailsWidth, bodyHeight);
                 Place(input, 14, 10, detailsWidth - 20, bodyHeight - 20);
-                top2 += bodyHeight + 8;
-                Place(minimum, detailsBase + 2, top2, inputWidth / 2, 22);
-                Place(counter, detailsBase + inputWidth / 2, top2, inputWidth - inputWidth / 2 - 2, 22);
-                top2 += 38;
-                Place(info, detailsBase, top2, detailsWidth, infoHeight);
+                detailsTop += bodyHeight + 8;
+                Place(minimum, detailsBase + 2, detailsTop, inputWidth / 2, 22);
+                Place(counter, detailsBase + inputWidth / 2, detailsTop, inputWidth - inputWidth / 2 - 2, 22);
+                detailsTop += 38;
+                Place(info, detailsBase, detailsTop, detailsWidth, infoHeight);
                 Place(infoIcon, 18, 14, 30, 30);
                 Place(infoText, 62, 14, detailsWidth - 78, infoTextHeight);
-                top2 += infoHeight + 16;
+                detailsTop += infoHeight + 16;
 
                 if (alertHeight > 0)
                 {
-                    Place(alert, detailsBase, top2, detailsWidth, alertHeight);
+                    Place(alert, detailsBase, detailsTop, detailsWidth, alertHeight);
                     Place(problemIcon, 18, (alertHeight - 24) / 2, 24, 24);
                     Place(message, 54, 11, detailsWidth - 68, alertHeight - 22);
-                    top2 += alertHeight + 12;
+                    detailsTop += alertHeight + 12;
                 }
 
                 // The primary button takes three fifths of the width, up to 230. Cancel gets what
@@ -624,12 +624,12 @@ namespace Eltavan.Studio
                 int actionWidth = Math.Min(230, (detailsWidth - 12) * 3 / 5);
                 int secondaryWidth = Math.Min(150, detailsWidth - 12 - actionWidth);
 
-                Place(primary, detailsBase + detailsWidth - actionWidth, top2, actionWidth, 52);
-                Place(secondary, detailsBase + detailsWidth - actionWidth - 12 - secondaryWidth, top2, secondaryWidth, 52);
-                top2 += 52;
+                Place(primary, detailsBase + detailsWidth - actionWidth, detailsTop, actionWidth, 52);
+                Place(secondary, detailsBase + detailsWidth - actionWidth - 12 - secondaryWidth, detailsTop, secondaryWidth, 52);
+                detailsTop += 52;
 
                 // The page is as tall as its longer column, plus a 28-unit bottom margin.
-                pageHeight = Math.Max(reasonsBottom, top2);
+                pageHeight = Math.Max(reasonsBottom, detailsTop);
                 return pageHeight + 28;
             });
         }

@@ -294,14 +294,14 @@ namespace Eltavan.Studio
             int mediaHeight = thumbTop + (thumbnails.Length - 1) / columns * (thumbHeight + thumbGap) + thumbHeight;
             At(productInfo, split ? mediaWidth + gap : 0, 0, sideWidth, infoHeight);
             // Content below starts under whichever column is taller.
-            int top2 = Math.Max(infoHeight, mediaHeight);
+            int belowTop = Math.Max(infoHeight, mediaHeight);
             if (installedDirectory != null)
             {
-                At(openFolder, 0, top2 + 12, 145, 37);
-                At(uninstallGame, 155, top2 + 12, 145, 37);
-                top2 += 49;
+                At(openFolder, 0, belowTop + 12, 145, 37);
+                At(uninstallGame, 155, belowTop + 12, 145, 37);
+                belowTop += 49;
             }
-            int textY = top2 + 29;
+            int textY = belowTop + 29;
             At(aboutTitle, 0, textY, width, 40); textY += 46;
             int proseWidth = Math.Min(width, 820), proseHeight = WrappedHeight(aboutText, proseWidth);
             At(aboutText, 0, textY, proseWidth, proseHeight); textY += proseHeight + 8;

@@ -232,11 +232,11 @@ internal sealed partial class Launcher : Form {
         var active = route >= 0 && (e.State & DrawItemState.Selected) != 0;
         using (var fill = new SolidBrush(active ? Color.FromArgb(46, 57, 37) : StudioDesign.Surface)) e.Graphics.FillRectangle(fill, e.Bounds);
         var bounds = Rectangle.Inflate(e.Bounds, -S(12), 0);
-        var title_bounds = bounds;
+        var titleBounds = bounds;
         // Reserves 85 unscaled pixels on the right for the kind label.
-        if (route >= 0) title_bounds.Width = Math.Max(1, title_bounds.Width - S(85));
+        if (route >= 0) titleBounds.Width = Math.Max(1, titleBounds.Width - S(85));
         var flags = TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding;
-        TextRenderer.DrawText(e.Graphics, title, StudioDesign.Face(10f, route >= 0, "Segoe UI"), title_bounds, StudioDesign.Ink, flags);
+        TextRenderer.DrawText(e.Graphics, title, StudioDesign.Face(10f, route >= 0, "Segoe UI"), titleBounds, StudioDesign.Ink, flags);
         if (route >= 0) TextRenderer.DrawText(e.Graphics, hubKinds[route], StudioDesign.Face(8f, false, "Segoe UI"), bounds, StudioDesign.Muted, flags | TextFormatFlags.Right);
     }
 

@@ -65,7 +65,7 @@ internal sealed partial class Launcher : Form {
     Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
     // Failures to find the DLL or its entry point are swallowed, so the window still opens with
     // default chrome where this call is unavailable.
-    HandleCreated += delegate {try {int petrol = 1;DwmSetWindowAttribute(Handle, 20, ref petrol, 4);} catch (DllNotFoundException) {} catch (EntryPointNotFoundException) {}};
+    HandleCreated += delegate {try {int enabled = 1;DwmSetWindowAttribute(Handle, 20, ref enabled, 4);} catch (DllNotFoundException) {} catch (EntryPointNotFoundException) {}};
     // Automatic scaling is off because every bound goes through S(), which applies the DPI scale;
     // scaling both ways would enlarge twice.
     AutoScaleMode = AutoScaleMode.None; BackColor = StudioDesign.Bg;
